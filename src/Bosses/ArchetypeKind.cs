@@ -13,5 +13,9 @@ namespace MuckAscendant.Bosses
         StormCaller,
         EnderBob,
         VoidSovereign,
+        FrostWarden,
+        ShadowAssassin,
+        AncientColossus,
+        Voidling,
     }
 }

@@ -1,6 +1,5 @@
 using MuckAscendant.Core;
 using MuckAscendant.Items;
-using MuckAscendant.Mobs;
 using MuckAscendant.Systems;
 using MuckAscendant.Systems.PostGame;
 using MuckAscendant.UI;

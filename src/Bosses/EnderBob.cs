@@ -109,7 +109,7 @@ namespace MuckAscendant.Bosses
                 reason = "Ender Bob only answers in Endless Ascendant Mode";
             else if (Active)
                 reason = "Ender Bob is already here";
-            else if (EndlessMode.Phase != EndlessPhase.Running || boat == null || boat.status == Boat.BoatStatus.LeftIsland)
+            else if (EndlessMode.Phase != VoyagePhase.Ashore || boat == null || boat.status == Boat.BoatStatus.Left)
                 reason = "The ship is at sea";
             else if (Dragon.Instance != null) reason = "Another wyrm is in the sky";
             else if (SaveSession.Restoring) reason = "The world is still being restored";

@@ -109,14 +109,14 @@ namespace MuckAscendant.Bosses
             Session.Ended += Clear;
             ModNet.OnClient(NetOp.Hazard, (sender, packet) =>
             {
-                HazardKind kind = packet.Enum<HazardKind>("hazard");
-                Vector3 a = packet.Position("position");
+                HazardKind kind = NetRead.Enum<HazardKind>(packet, "hazard");
+                Vector3 a = NetRead.Position(packet, "position");
                 // Each read is bounded, so senders must stay within them, e.g. radius 200 and
                 // duration 60.
-                Vector3 b = packet.Vector(1000f, "motion");
-                float radius = packet.Float(0f, 200f, "radius");
-                float duration = packet.Float(0f, 60f, "duration");
-                float damage = packet.Float(0f, 1000000f, "damage");
+                Vector3 b = NetRead.Vector(packet, 1000f, "motion");
+                float radius = NetRead.Float(packet, 0f, 200f, "radius");
+                float duration = NetRead.Float(packet, 0f, 60f, "duration");
+                float damage = NetRead.Float(packet, 0f, 1000000f, "damage");
                 // Hazards past MaxActive are dropped, not queued.
                 if (!Session.InGame || active.Count >= MaxActive)
                     return;
@@ -222,7 +222,7 @@ namespace MuckAscendant.Bosses
             if (ball == null)
             {
                 var m = new MeshBuilder();
-                AstralModels.Sphere(m, Vector3.zero, 0.5f, m.AddColor(Color.white, 0f));
+                AstralModels.Sphere(m, Vector3.zero, 0.5f, m.AddColor(Color.white, 0f), 0);
                 ball = m.ToMesh("HazardBall");
             }
             var go = new GameObject("HazardShot");
@@ -280,7 +280,7 @@ namespace MuckAscendant.Bosses
                 }
                 catch (Exception e)
                 {
-                    Log.Limited("Hazard " + hazard.Kind, "Hazard " + hazard.Kind + " failed and was removed: " + e, alsoUnity: true);
+                    Log.Limited("Hazard " + hazard.Kind, "Hazard " + hazard.Kind + " failed and was removed: " + e, error: true);
                     // A failing hazard is dropped alone so the others keep running. The log is
                     // keyed per kind.
                     live = false;

@@ -45,6 +45,7 @@ namespace MuckAscendant.Core
             ItemRegistry.AddModule("Phasium", PhasiumSet.Register);
             ItemRegistry.AddModule("Astral tier", AstralContent.Register);
             ItemRegistry.AddModule("Post-game", EnderContent.Register);
+            ItemRegistry.AddModule("Charms", CharmRegistry.Register);
             StructureBoost.Init();
             ArmorSlotFix.Init();
             ModalLock.Init();

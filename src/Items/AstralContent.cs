@@ -1,5 +1,4 @@
 using MuckAscendant.Core;
-using MuckAscendant.Metas;
 using UnityEngine;
 
 namespace MuckAscendant.Items
@@ -67,20 +66,20 @@ namespace MuckAscendant.Items
             ItemRegistry.SetRecipe(OmniTool, anvil, 1, Need(AstralAlloy, 5), Need(axe, 1), Need(pickaxe, 1));
             ItemRegistry.SetRecipe(VoidSigil, anvil, 1, Need(VoidiumBar, 3), Need(ShadowEssence, 1), Need(PhasiumSet.Bar, 5));
 
-            ItemRegistry.Register(manager, AstralCrystal);
-            ItemRegistry.Register(manager, AstralBar);
-            ItemRegistry.Register(manager, VoidiumShard);
-            ItemRegistry.Register(manager, VoidiumBar);
+            ItemRegistry.Register(manager, AstralCrystal, null);
+            ItemRegistry.Register(manager, AstralBar, null);
+            ItemRegistry.Register(manager, VoidiumShard, null);
+            ItemRegistry.Register(manager, VoidiumBar, null);
             ItemRegistry.Register(manager, AstralAlloy, MaterialTab);
             foreach (ArmorPieceDef piece in Armor)
                 ItemRegistry.Register(manager, piece.Item, ArmorTab);
             ItemRegistry.Register(manager, Cleaver, WeaponTab);
             ItemRegistry.Register(manager, Scepter, WeaponTab);
             // No recipe is set for the Eclipse Blade, so it cannot be forged at the anvil.
-            ItemRegistry.Register(manager, EclipseBlade);
+            ItemRegistry.Register(manager, EclipseBlade, null);
             ItemRegistry.Register(manager, OmniTool, ToolTab);
-            ItemRegistry.Register(manager, ShadowEssence);
-            ItemRegistry.Register(manager, VoidHeart);
+            ItemRegistry.Register(manager, ShadowEssence, null);
+            ItemRegistry.Register(manager, VoidHeart, null);
             ItemRegistry.Register(manager, VoidSigil, MaterialTab);
         }
 

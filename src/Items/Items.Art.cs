@@ -162,7 +162,7 @@ namespace MuckAscendant.Items
             {
                 // Each split point lies 30% of the way from the inner edge to the outer edge, and
                 // both bands share it so they meet with no gap.
-                var a0 = Vector2.Lerp(innerA[i], outerA[i], 0.3f), a1 = Vector2.Lerp(innerA[i + 1], outerA[i + 1], 0.3f);
+                Vector2 a0 = Vector2.Lerp(innerA[i], outerA[i], 0.3f), a1 = Vector2.Lerp(innerA[i + 1], outerA[i + 1], 0.3f);
                 b.Blade(new[] { a0, outerA[i], outerA[i + 1], a1 }, 0.10f, 0.05f, black, black, 0.35f);
                 b.Blade(new[] { innerA[i], a0, a1, innerA[i + 1] }, 0.08f, 0.015f, pink, pink, 0.35f);
             }

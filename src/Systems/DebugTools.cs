@@ -105,8 +105,8 @@ namespace MuckAscendant.Systems {
                 Toggle();
             }
             if (!open) return;
-            // Acquire is told not to free the cursor, so it is freed here every frame while the
-            // panel is open.
+            // Acquire frees the cursor only once (and is told not to pause the game), so it is
+            // freed again here every frame while the panel is open.
             ModalLock.FreeCursor();
             // Unscaled time keeps the status refreshing while the game is paused. Setting nextInfo
             // to 0 forces a refresh on the next frame.
@@ -136,7 +136,7 @@ namespace MuckAscendant.Systems {
             if (instance.codeInput.Length == 0 && WorldCode.Active != null)
                 instance.codeInput = WorldCode.Active;
             instance.codeMessage = "";
-            ModalLock.Acquire(instance, freeCursor: false);
+            ModalLock.Acquire(instance, freeze: false);
         }
 
         public static bool SpawnBoss(ArchetypeKind kind) {
@@ -178,7 +178,7 @@ namespace MuckAscendant.Systems {
         private static string ReadyShip() {
             var ship = Boat.Instance;
             if (ship == null) return "There is no ship on this island.";
-            if (ship.status == Boat.BoatStatus.Sailing) return "The ship is already at sea.";
+            if (ship.status == Boat.BoatStatus.Left) return "The ship is already at sea.";
             // Each status check runs after the previous step, so one click can go from unmarked
             // through marked to built. Each change is sent so the other players' ships follow.
             if (ship.status == Boat.BoatStatus.NoneMarked) { ship.MarkShip(); ClientSend.SendShipStatus(Boat.BoatPackets.Marked); }
@@ -257,7 +257,7 @@ namespace MuckAscendant.Systems {
 
         // Asks the host to save the match now.
         private static string SaveNow() {
-            string problem = SaveSession.RequestSave();
+            string problem = SaveSession.RequestSave(false);
             return problem == null ? "Saving the match..." : "Cannot save: " + problem + ".";
         }
 
@@ -268,7 +268,7 @@ namespace MuckAscendant.Systems {
             // A client saves only its own character. The host adds a world save, and the two
             // results are joined into one message.
             if (!Session.IsHost) return mine;
-            string world = SaveSession.RequestSave();
+            string world = SaveSession.RequestSave(false);
             return mine + (world == null ? " Saving the world..." : " World not saved: " + world + ".");
         }
 

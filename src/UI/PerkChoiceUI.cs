@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using MuckAscendant.Core;
-using MuckAscendant.Systems.Progression;
 using UnityEngine;
 
 namespace MuckAscendant.UI

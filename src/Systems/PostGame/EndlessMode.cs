@@ -82,7 +82,7 @@ namespace MuckAscendant.Systems.PostGame
             {
                 return Session.IsHost && ModConfig.PostGameEnabled.Value
                     && GameManager.gameSettings != null
-                    && GameManager.gameSettings.gameMode == GameSettings.GameMode.NORMAL;
+                    && GameManager.gameSettings.gameMode == GameSettings.GameMode.Survival;
             }
         }
 
@@ -296,16 +296,16 @@ namespace MuckAscendant.Systems.PostGame
         private static void Restore(JsonObject data)
         {
             loadedData = data;
-            Active = data.Bool("endless");
+            Active = data.Bool("endless", false);
             // Ascension counts only while active: 1 to 999 when active, else 0. A missing key
             // defaults to 1.
             Ascension = Active ? Mathf.Clamp(data.Int("ascension", 1), 1, 999) : 0;
             // A missing or negative enteredDay falls back to the current day or 0. Inactive means
             // -1.
             EnteredDay = Active ? Mathf.Max(0, data.Int("enteredDay", Session.Day)) : -1;
-            Voyages = Mathf.Max(0, data.Int("voyages"));
-            BobSlain = Mathf.Max(0, data.Int("bobSlain"));
-            EnderBobSlain = Mathf.Max(0, data.Int("enderBobSlain"));
+            Voyages = Mathf.Max(0, data.Int("voyages", 0));
+            BobSlain = Mathf.Max(0, data.Int("bobSlain", 0));
+            EnderBobSlain = Mathf.Max(0, data.Int("enderBobSlain", 0));
             // Phase is not saved, so every load starts ashore.
             Phase = VoyagePhase.Ashore;
 

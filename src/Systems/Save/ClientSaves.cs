@@ -241,7 +241,7 @@ namespace MuckAscendant.Systems.Save
             }
             else
             {
-                SaveSession.PushSnapshot(sendPowerups: true);
+                SaveSession.PushSnapshot(localRestore: true);
             }
         }
         private static int Count(JsonArray array)

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using HarmonyLib;
-using MuckAscendant.Combat;
 using MuckAscendant.Core;
 using MuckAscendant.UI;
 using UnityEngine;

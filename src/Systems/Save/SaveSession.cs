@@ -767,7 +767,7 @@ namespace MuckAscendant.Systems.Save
             if (slotLocked) return "This save does not match the generated world";
             if (GameManager.state == GameManager.GameState.GAME_OVER) return "The match is over";
             if (GameManager.gameSettings != null && GameManager.gameSettings.gameMode == GameSettings.GameMode.VERSUS) return "Versus matches cannot be saved";
-            if ((Boat.Instance != null && Boat.Instance.status == Boat.BoatStatus.GONE) || EndlessMode.Phase != EndlessPhase.None) return "The ship has left the island";
+            if ((Boat.Instance != null && Boat.Instance.status == Boat.BoatStatus.Left) || EndlessMode.Phase != VoyagePhase.Ashore) return "The ship has left the island";
             // The slot limit only matters for a match that has no slot yet.
             if (ActiveSlot == null && SaveStore.Count() >= ModConfig.MaxSaveSlots.Value) return "All " + ModConfig.MaxSaveSlots.Value + " save slots are used; delete one under Continue";
             return null;

@@ -555,7 +555,7 @@ namespace MuckAscendant.Systems.Save
                 foreach (JsonNode node in rotation.Items)
                 {
                     JsonValue value = node as JsonValue;
-                    string key = value != null ? value.Text() : null;
+                    string key = value != null ? value.Text(null) : null;
                     MobType boss = Array.Find(loop.bosses, delegate (MobType candidate)
                     {
                         // The key must be built exactly as in CaptureClock, with the "muck:"
@@ -692,9 +692,9 @@ namespace MuckAscendant.Systems.Save
 
             // Status is clamped to 0 to 2 before it is compared with the ship's.
             int status = Mathf.Clamp(record.Int("status", 0), 0, 2);
-            // The marker is only placed while the ship is still hidden, and it is found only below
+            // The marker is only placed while the ship is not yet marked, and it is found only below
             // Found, so a later state is never undone.
-            if (status >= 1 && boat.status == Boat.BoatStatus.Hidden)
+            if (status >= 1 && boat.status == Boat.BoatStatus.NoneMarked)
                 Log.Guard("Ship marker", boat.MarkShip);
             if (status >= 2 && boat.status < Boat.BoatStatus.Found)
                 Log.Guard("Ship found", boat.FindShip);

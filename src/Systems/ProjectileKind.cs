@@ -1,0 +1,9 @@
+namespace MuckAscendant.Systems
+{
+    public enum ProjectileKind
+    {
+        Wave,
+        VoidBolt,
+        StormOrb,
+    }
+}
