@@ -60,8 +60,8 @@ namespace MuckAscendant.Systems.Save
             // Receive reads these fields in exactly this order.
             packet.Write(transfer);
             packet.Write((int)kind);
-            packet.Write(index);
             packet.Write(count);
+            packet.Write(index);
             packet.Write(part.Length);
             packet.Write(part);
         }

@@ -164,7 +164,7 @@ public partial class Boat : MonoBehaviour
     }
 
     /// <summary>How many of the ship's parts are repaired, and how many it has.</summary>
-    public int RepairedParts(out int total)
+    internal int RepairedParts(out int total)
     {
         total = 0;
         int done = 0;
@@ -205,6 +205,12 @@ public partial class Boat : MonoBehaviour
         if (sinking)
         {
             Sink();
+        }
+        else
+        {
+            // Back at the shore (or never left): the next departure raises the sea and brings Bob anew.
+            leftAt = 0f;
+            dragonCalled = false;
         }
     }
 

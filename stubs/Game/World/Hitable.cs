@@ -24,9 +24,6 @@ public partial class Hitable : MonoBehaviour, SharedObject
     public int maxHp = 100;
     protected int id = -1;
 
-    /// <summary>The last hit's look, kept for whoever shows it.</summary>
-    public HitEffect lastHitEffect;
-
     public virtual void SetId(int id)
     {
         this.id = id;
@@ -78,7 +75,6 @@ public partial class Hitable : MonoBehaviour, SharedObject
             return;
         }
         hp = newHp;
-        lastHitEffect = (HitEffect)hitEffect;
         OnHpChanged();
         if (hp <= 0 && ResourceManager.Instance != null)
         {

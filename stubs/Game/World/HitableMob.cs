@@ -52,7 +52,6 @@ public partial class HitableMob : Hitable
         }
         lastHitBy = fromClient;
         hp = Mathf.Max(0, hp - Mathf.Max(0, damage));
-        lastHitEffect = (HitEffect)hitEffect;
         WorldNet.SendMobHp(GetId(), hp, hitEffect, pos);
         if (hp <= 0)
         {
@@ -69,7 +68,6 @@ public partial class HitableMob : Hitable
             return;
         }
         hp = newHp;
-        lastHitEffect = (HitEffect)hitEffect;
     }
 
     /// <summary>
@@ -99,10 +97,5 @@ public partial class HitableMob : Hitable
             MobManager.Instance.RemoveMob(mob.GetId());
         }
         Destroy(gameObject);
-    }
-
-    public bool IsDead()
-    {
-        return killed;
     }
 }

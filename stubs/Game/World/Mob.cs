@@ -22,7 +22,7 @@ public partial class Mob : MonoBehaviour
     public Animator animator;
     /// <summary>The player being chased, or null.</summary>
     public Transform target;
-    /// <summary>Damage factor of this creature's attacks.</summary>
+    /// <summary>Damage factor it was spawned with (already applied to its hitboxes).</summary>
     public float multiplier = 1f;
     /// <summary>Hp factor it was spawned with.</summary>
     public float bossMultiplier = 1f;
@@ -233,12 +233,18 @@ public partial class HitboxDamage : MonoBehaviour
         {
             return;
         }
-        if (Vector3.Distance(me.transform.position, mob.transform.position) > mob.attackRange + radius)
+        Vector3 apart = me.transform.position - mob.transform.position;
+        if (mob.flying)
+        {
+            // A flyer strikes down at whoever is below it.
+            apart.y = 0f;
+        }
+        if (apart.magnitude > mob.attackRange + radius)
         {
             return;
         }
         float factor = GameManager.instance != null ? GameManager.instance.MobDamageMultiplier() : 1f;
-        int damage = Mathf.Max(1, Mathf.RoundToInt(baseDamage * mob.multiplier * factor));
-        WorldNet.DamageLocalPlayer(damage, mob.GetId());
+        int damage = Mathf.Max(1, Mathf.RoundToInt(baseDamage * factor));
+        WorldNet.DamageLocalPlayer(damage);
     }
 }

@@ -74,6 +74,10 @@ public partial class MobSpawner : MonoBehaviour
         mob.bossType = bossType;
         mob.guardianType = guardianType;
         mob.SetSpeed(mob.speed);
+        foreach (HitboxDamage box in body.GetComponentsInChildren<HitboxDamage>(true))
+        {
+            box.baseDamage = Mathf.Max(1, Mathf.RoundToInt(box.baseDamage * multiplier));
+        }
         if (hitable != null)
         {
             hitable.mob = mob;

@@ -52,11 +52,6 @@ public partial class ResourceGenerator : MonoBehaviour
     /// <summary>Stand-in only: Start has placed everything.</summary>
     internal bool Generated { get; private set; }
 
-    internal int TotalResources
-    {
-        get { return totalResources; }
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()
     {

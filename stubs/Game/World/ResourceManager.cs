@@ -68,6 +68,10 @@ public partial class ResourceManager : MonoBehaviour
         }
         list.Remove(id);
         builds.Remove(id);
+        if (ChestManager.Instance != null)
+        {
+            ChestManager.Instance.RemoveChest(id);
+        }
         if (go != null)
         {
             Destroy(go);

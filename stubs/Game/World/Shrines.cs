@@ -213,7 +213,7 @@ public partial class ShrineBoss : MonoBehaviour, Interactable, SharedObject
     }
 
     /// <summary>The ground below a point (the point itself when there is none).</summary>
-    public static Vector3 GroundNear(Vector3 point)
+    internal static Vector3 GroundNear(Vector3 point)
     {
         RaycastHit hit;
         if (Physics.Raycast(new Vector3(point.x, point.y + 60f, point.z), Vector3.down, out hit, 400f, 1 << 9, QueryTriggerInteraction.Ignore))

@@ -28,15 +28,8 @@ public partial class StructureSpawner : MonoBehaviour
     public float minAboveWater = 1.5f;
 
     private ConsistentRandom randomGen;
-    private int spawned;
-
     /// <summary>Stand-in only: Start has placed everything.</summary>
     internal bool Generated { get; private set; }
-
-    public int Spawned
-    {
-        get { return spawned; }
-    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()
@@ -67,7 +60,6 @@ public partial class StructureSpawner : MonoBehaviour
                 GameObject go = Instantiate(prefab, hit.point, Quaternion.Euler(0f, yaw, 0f));
                 go.name = prefab.name;
                 Register(go);
-                spawned++;
                 break;
             }
         }

@@ -38,7 +38,7 @@ internal static class WorldNet
     }
 
     /// <summary>A creature's attack struck this machine's own player.</summary>
-    internal static void DamageLocalPlayer(int damage, int mobId)
+    internal static void DamageLocalPlayer(int damage)
     {
         if (PlayerStatus.Instance != null && !PlayerStatus.Instance.IsPlayerDead())
         {

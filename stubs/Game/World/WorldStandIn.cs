@@ -45,7 +45,7 @@ public static class WorldStandIn
         heights = map.GeneratePerlinNoiseMap(seed);
         BuildTerrain(root);
 
-        GameObject managers = new GameObject("Managers");
+        GameObject managers = new GameObject("World Managers");
         managers.AddComponent<ResourceManager>();
         managers.AddComponent<MobManager>();
         managers.AddComponent<ChestManager>();
