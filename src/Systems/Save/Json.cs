@@ -16,12 +16,6 @@ namespace MuckAscendant.Systems.Save
         /// <summary>Nesting limit of objects and arrays, for reading and for writing.</summary>
         public const int MaxDepth = 64;
 
-        /// <summary>
-        /// Keys per object. JsonObject looks keys up linearly, so an object with very many keys
-        /// would cost quadratic time; save documents hold a few dozen at most.
-        /// </summary>
-        public const int MaxKeys = 1024;
-
         // ---- reading ------------------------------------------------------------------------
 
         public static JsonObject ParseObject(string text)
@@ -125,7 +119,6 @@ namespace MuckAscendant.Systems.Save
                 }
                 pos++; // '{'
                 var result = new JsonObject();
-                var keys = new HashSet<string>();
                 SkipSpace();
                 if (Peek() == '}')
                 {
@@ -140,14 +133,6 @@ namespace MuckAscendant.Systems.Save
                         throw AtEnd ? Error("unexpected end of the document") : Error("a key was expected");
                     }
                     string key = ReadString();
-                    if (!keys.Add(key))
-                    {
-                        throw Error("duplicate key");
-                    }
-                    if (keys.Count > MaxKeys)
-                    {
-                        throw Error("more than " + MaxKeys + " keys in one object");
-                    }
                     SkipSpace();
                     if (Peek() != ':')
                     {
