@@ -35,6 +35,7 @@ namespace MuckAscendant.Host
             "chat <line>            send a chat line or /command",
             "use <kind>             use the nearest chest, shrine, wheel, part, station, item, powerup ...",
             "attack                 attack the nearest mob",
+            "hit <name>             swing the held tool at the nearest tree, rock or ore of that name",
             "slot <1-7>             select a hotbar slot",
             "craft <station> <item> craft at a station (Workbench, Anvil, Fletching Table, Furnace, hand ...)",
             "recipes <station>      list what a station offers",
@@ -45,10 +46,12 @@ namespace MuckAscendant.Host
             "equip <item>           wear a carried armour piece",
             "give <item> [n]        put items into the inventory (stand-in convenience)",
             "powerup <name>         pick up a powerup (stand-in convenience)",
+            "spawn <creature>       a creature (Cow, Goblin ...) in front of the player (host; stand-in convenience)",
             "screen                 the texts on screen",
             "inv                    the inventory",
             "mobs [radius]          nearby mobs with hp",
             "status                 day, health, position, other players",
+            "world                  what the island holds: objects by name, the island hash, the ship",
             "log [n]                the last n log lines",
         };
 
@@ -70,7 +73,7 @@ namespace MuckAscendant.Host
         public bool Quit { get; private set; }
 
         /// <summary>True while another instance is connected: time must then pass in real time on both.</summary>
-        public static bool Networked => GameNetwork.ConnectedToHost || Server.clients.Count > 1;
+        public static bool Networked => GameNetwork.ConnectedToHost || Server.clients.Values.Any(c => c.Connected && !c.local);
 
         /// <summary>What the loader and the game do at start: the plugin first, then the main menu.</summary>
         public void Start()
@@ -186,6 +189,10 @@ namespace MuckAscendant.Host
                     output.Add(GameStandIn.AttackNearestMob());
                     Pass(0.3f);
                     break;
+                case "hit":
+                    output.Add(GameStandIn.HitNearestResource(rest));
+                    Pass(0.3f);
+                    break;
                 case "slot":
                     GameStandIn.SelectHotbar(int.Parse(words[0], CultureInfo.InvariantCulture) - 1);
                     Pass(0.2f);
@@ -225,6 +232,10 @@ namespace MuckAscendant.Host
                     output.Add(GameStandIn.GivePowerup(rest));
                     Pass(0.2f);
                     break;
+                case "spawn":
+                    output.Add(GameStandIn.SpawnCreature(rest));
+                    Pass(0.2f);
+                    break;
                 case "screen":
                     output.AddRange(Screen());
                     break;
@@ -236,6 +247,9 @@ namespace MuckAscendant.Host
                     break;
                 case "status":
                     output.AddRange(GameStandIn.StatusView());
+                    break;
+                case "world":
+                    output.Add(WorldStandIn.GenerationSummary());
                     break;
                 case "log":
                     int n = words.Length > 0 ? int.Parse(words[0], CultureInfo.InvariantCulture) : 20;

@@ -96,13 +96,13 @@ namespace MuckAscendant.Tests
         [Fact]
         public void J5_ARunStartsWhenTheMatchLoadsAndEndsOnLeavingToTheMenu()
         {
+            game.InMenu();
             int started = 0, ended = 0;
             Action onStart = () => started++, onEnd = () => ended++;
             Session.Starting += onStart;
             Session.Ended += onEnd;
             try
             {
-                game.InMenu();
                 game.Run("host 42");
                 Assert.Equal(1, started);
                 Assert.True(Session.InGame);

@@ -52,6 +52,23 @@ namespace UnityEngine
 
         public bool isTrigger { get; set; }
 
+        private long boundsStamp = -1;
+        private Bounds boundsLocal;
+        private Bounds boundsWorld;
+
+        // The world box of a local box, kept until the object or a parent moves or the local box changes.
+        internal Bounds WorldBounds(Bounds local)
+        {
+            long stamp = transform.WorldStamp;
+            if (stamp != boundsStamp || local != boundsLocal)
+            {
+                boundsStamp = stamp;
+                boundsLocal = local;
+                boundsWorld = Physics.TransformBounds(local, transform);
+            }
+            return boundsWorld;
+        }
+
         public Rigidbody attachedRigidbody
         {
             get { return GetComponentInParent<Rigidbody>(); }
@@ -89,7 +106,7 @@ namespace UnityEngine
 
         public override Bounds bounds
         {
-            get { return Physics.TransformBounds(new Bounds(center, size), transform); }
+            get { return WorldBounds(new Bounds(center, size)); }
         }
 
         internal override void FitToMesh(Bounds meshBounds)
@@ -153,7 +170,7 @@ namespace UnityEngine
             {
                 Vector3 size = new Vector3(radius * 2f, radius * 2f, radius * 2f);
                 size[direction] = Math.Max(height, radius * 2f);
-                return Physics.TransformBounds(new Bounds(center, size), transform);
+                return WorldBounds(new Bounds(center, size));
             }
         }
 
@@ -181,7 +198,7 @@ namespace UnityEngine
                 {
                     return new Bounds(transform.position, Vector3.zero);
                 }
-                return Physics.TransformBounds(mesh.bounds, transform);
+                return WorldBounds(mesh.bounds);
             }
         }
     }
@@ -272,8 +289,10 @@ namespace UnityEngine
         private static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction query)
         {
             bool triggers = query == QueryTriggerInteraction.Collide || (query == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
-            foreach (GameObject go in Registry.GameObjects.ToArray())
+            List<GameObject> all = Registry.GameObjects;
+            for (int i = 0; i < all.Count; i++)
             {
+                GameObject go = all[i];
                 if (go.destroyed || ((1 << go.layer) & layerMask) == 0 || !go.Live)
                 {
                     continue;

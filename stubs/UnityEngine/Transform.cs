@@ -17,6 +17,22 @@ namespace UnityEngine
         private Vector3 localPos;
         private Quaternion localRot = Quaternion.identity;
         private Vector3 localScl = Vector3.one;
+        // Renewed on every change of pose or parent, so physics keeps a collider's world box until it moves.
+        private static long lastStamp;
+        private long stamp = ++lastStamp;
+
+        internal long WorldStamp
+        {
+            get
+            {
+                long newest = 0;
+                for (Transform t = this; t != null; t = t.parentTransform)
+                {
+                    newest = t.stamp > newest ? t.stamp : newest;
+                }
+                return newest;
+            }
+        }
 
         // ---- hierarchy ----
 
@@ -81,6 +97,7 @@ namespace UnityEngine
                 // leaving the root level: belongs to the new parent's scene from now on
             }
             parentTransform = parent == null ? null : parent;
+            stamp = ++lastStamp;
             if (parentTransform != null)
             {
                 parentTransform.Children.Add(this);
@@ -110,6 +127,7 @@ namespace UnityEngine
             {
                 parentTransform.Children.Remove(this);
                 parentTransform = null;
+                stamp = ++lastStamp;
             }
         }
 
@@ -179,37 +197,37 @@ namespace UnityEngine
         public Vector3 localPosition
         {
             get { return localPos; }
-            set { localPos = value; }
+            set { localPos = value; stamp = ++lastStamp; }
         }
 
         public Quaternion localRotation
         {
             get { return localRot; }
-            set { localRot = value.Normalized(); }
+            set { localRot = value.Normalized(); stamp = ++lastStamp; }
         }
 
         public Vector3 localScale
         {
             get { return localScl; }
-            set { localScl = value; }
+            set { localScl = value; stamp = ++lastStamp; }
         }
 
         public Vector3 localEulerAngles
         {
             get { return localRot.eulerAngles; }
-            set { localRot = Quaternion.Euler(value); }
+            set { localRot = Quaternion.Euler(value); stamp = ++lastStamp; }
         }
 
         public Vector3 position
         {
             get { return parentTransform == null ? localPos : parentTransform.localToWorldMatrix.MultiplyPoint3x4(localPos); }
-            set { localPos = parentTransform == null ? value : parentTransform.worldToLocalMatrix.MultiplyPoint3x4(value); }
+            set { localPos = parentTransform == null ? value : parentTransform.worldToLocalMatrix.MultiplyPoint3x4(value); stamp = ++lastStamp; }
         }
 
         public Quaternion rotation
         {
             get { return parentTransform == null ? localRot : parentTransform.rotation * localRot; }
-            set { localRot = (parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value).Normalized(); }
+            set { localRot = (parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value).Normalized(); stamp = ++lastStamp; }
         }
 
         public Vector3 eulerAngles

@@ -226,6 +226,7 @@ namespace MuckAscendant.Systems.Save
         void Update()
         {
             WorldState.TickMobHealth();
+            WorldState.TickProgress();
 
             if (!Session.InGame) return;
 

@@ -1,9 +1,14 @@
 using System.Collections.Generic;
+using UnityEngine;
 
 namespace MuckAscendant.Systems.Save
 {
     public static partial class WorldState
     {
+        /// <summary>Saved smelting/brewing progress waiting for its furnace or cauldron to take up the restored cells.</summary>
+        private static readonly List<KeyValuePair<Chest, float>> pendingProgress = new List<KeyValuePair<Chest, float>>();
+        private static float progressUntil;
+
         /// <summary>
         /// Puts saved storage contents back. A built chest's saved id is mapped through <paramref name="buildIds"/>
         /// (skipped when unmapped); stacks this build cannot resolve go to <paramref name="quarantine"/> when given.
@@ -36,7 +41,21 @@ namespace MuckAscendant.Systems.Save
                         else if (quarantine != null) quarantine.Add(cell.Set("chest", record.Int("id", -1)));
                     }
                 }
-                SetProgress(chest, record.Float("progress", 0f));
+                // A furnace or cauldron starts processing its restored cells on its own next frame; the progress waits for it.
+                pendingProgress.Add(new KeyValuePair<Chest, float>(chest, record.Float("progress", 0f)));
+            }
+            progressUntil = Time.unscaledTime + 1f;
+        }
+
+        /// <summary>Called every frame: hands waiting progress to each furnace or cauldron once it processes, for a second at most.</summary>
+        public static void TickProgress()
+        {
+            for (int i = pendingProgress.Count - 1; i >= 0; i--)
+            {
+                Chest chest = pendingProgress[i].Key;
+                if (chest != null && !Progress(chest, out float _) && Time.unscaledTime < progressUntil) continue;
+                if (chest != null) SetProgress(chest, pendingProgress[i].Value);
+                pendingProgress.RemoveAt(i);
             }
         }
     }

@@ -935,6 +935,7 @@ namespace MuckAscendant.Systems.Save
         public static void ClearPending()
         {
             pendingHealth.Clear();
+            pendingProgress.Clear();
         }
 
         private static void ApplyMobHealth(JsonArray list)
