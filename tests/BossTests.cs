@@ -88,7 +88,7 @@ namespace MuckAscendant.Tests
         {
             var effects = new (string Boss, Func<string, bool> Felt)[]
             {
-                ("frost", screen => MuckAscendant.Systems.StatusEffects.Slowed && screen.Contains("FROZEN")),
+                ("frost", screen => StatusEffects.Slowed && screen.Contains("FROZEN")),
                 ("colossus", screen => PlayerMovement.Instance.GetRb().velocity.magnitude > 2f),
                 ("inferno", screen => screen.Contains("BURNING")),
             };
