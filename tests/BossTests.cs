@@ -313,31 +313,5 @@ namespace MuckAscendant.Tests
         /// <summary>What lies on the ground, by object.</summary>
         static List<string> Ground() => ItemManager.Instance.list.Values.Select(g => g.GetComponent<Item>())
             .Where(i => i != null).Select(i => i.GetName() + " #" + i.objectID).ToList();
-
-        /// <summary>Settings changed for one test, put back on Dispose after leaving the test's match.</summary>
-        sealed class Settings : IDisposable
-        {
-            readonly GameFixture game;
-            readonly List<Action> undo = new List<Action>();
-
-            public Settings(GameFixture game)
-            {
-                this.game = game;
-            }
-
-            public Settings And<T>(ConfigEntry<T> entry, T value)
-            {
-                T old = entry.Value;
-                undo.Add(() => entry.Value = old);
-                entry.Value = value;
-                return this;
-            }
-
-            public void Dispose()
-            {
-                game.InMenu();
-                for (int i = undo.Count - 1; i >= 0; i--) undo[i]();
-            }
-        }
     }
 }

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using BepInEx.Configuration;
 using MuckAscendant.Core;
 using MuckAscendant.Host;
 using Xunit;
@@ -199,6 +200,32 @@ namespace MuckAscendant.Tests
             if (!process.HasExited) process.Kill(true);
             process.Dispose();
             GameFixture.RealTime(() => !Shell.Networked, 5f);
+        }
+    }
+
+    /// <summary>Settings changed for one test, put back on Dispose after leaving the test's match (its bosses and mobs).</summary>
+    sealed class Settings : IDisposable
+    {
+        readonly GameFixture game;
+        readonly List<Action> undo = new List<Action>();
+
+        public Settings(GameFixture game)
+        {
+            this.game = game;
+        }
+
+        public Settings And<T>(ConfigEntry<T> entry, T value)
+        {
+            T old = entry.Value;
+            undo.Add(() => entry.Value = old);
+            entry.Value = value;
+            return this;
+        }
+
+        public void Dispose()
+        {
+            game.InMenu();
+            for (int i = undo.Count - 1; i >= 0; i--) undo[i]();
         }
     }
 

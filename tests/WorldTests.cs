@@ -269,31 +269,5 @@ namespace MuckAscendant.Tests
         }
 
         Settings Set<T>(ConfigEntry<T> entry, T value) => new Settings(game).And(entry, value);
-
-        /// <summary>Settings changed for one test, put back on Dispose after leaving the test's match (its bosses and mobs).</summary>
-        sealed class Settings : IDisposable
-        {
-            readonly List<Action> undo = new List<Action>();
-            readonly GameFixture game;
-
-            public Settings(GameFixture game)
-            {
-                this.game = game;
-            }
-
-            public Settings And<T>(ConfigEntry<T> entry, T value)
-            {
-                T old = entry.Value;
-                undo.Add(() => entry.Value = old);
-                entry.Value = value;
-                return this;
-            }
-
-            public void Dispose()
-            {
-                game.InMenu();
-                for (int i = undo.Count - 1; i >= 0; i--) undo[i]();
-            }
-        }
     }
 }

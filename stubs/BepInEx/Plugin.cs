@@ -39,8 +39,6 @@ namespace BepInEx
         public static string GameRootPath { get; private set; } = Directory.GetCurrentDirectory();
         public static string BepInExRootPath => Path.Combine(GameRootPath, "BepInEx");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
-
         /// <summary>Stand-in only: where the game lives (host/ and tests set it before loading).</summary>
         public static void SetGameRoot(string root)
         {

@@ -174,11 +174,6 @@ namespace UnityEngine
             Loop.AddInvoke(this, methodName, time, -1f);
         }
 
-        public void InvokeRepeating(string methodName, float time, float repeatRate)
-        {
-            Loop.AddInvoke(this, methodName, time, repeatRate);
-        }
-
         public void CancelInvoke()
         {
             Loop.CancelInvoke(this, null);
@@ -197,11 +192,6 @@ namespace UnityEngine
         public bool IsInvoking(string methodName)
         {
             return Loop.IsInvoking(this, methodName);
-        }
-
-        public static void print(object message)
-        {
-            Debug.Log(message);
         }
     }
 

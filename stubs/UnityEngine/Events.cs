@@ -7,13 +7,6 @@ namespace UnityEngine.Events
 {
     public delegate void UnityAction();
 
-    public enum UnityEventCallState
-    {
-        Off = 0,
-        EditorAndRuntime = 1,
-        RuntimeOnly = 2
-    }
-
     [Serializable]
     public abstract class UnityEventBase
     {
@@ -21,7 +14,6 @@ namespace UnityEngine.Events
         {
             internal Object Target;
             internal string MethodName;
-            internal UnityEventCallState State = UnityEventCallState.RuntimeOnly;
         }
 
         private readonly List<Persistent> persistent = new List<Persistent>();
@@ -36,16 +28,6 @@ namespace UnityEngine.Events
             return persistent[index].MethodName;
         }
 
-        public Object GetPersistentTarget(int index)
-        {
-            return persistent[index].Target;
-        }
-
-        public void SetPersistentListenerState(int index, UnityEventCallState state)
-        {
-            persistent[index].State = state;
-        }
-
         internal void AddPersistent(Object target, string methodName)
         {
             persistent.Add(new Persistent { Target = target, MethodName = methodName });
@@ -57,7 +39,7 @@ namespace UnityEngine.Events
         {
             foreach (Persistent p in persistent.ToArray())
             {
-                if (p.State == UnityEventCallState.Off || p.Target == null)
+                if (p.Target == null)
                 {
                     continue;
                 }
@@ -100,7 +82,7 @@ namespace UnityEngine.Events
             var copy = (UnityEventBase)Activator.CreateInstance(GetType(), true);
             foreach (Persistent p in persistent)
             {
-                copy.persistent.Add(new Persistent { Target = map(p.Target), MethodName = p.MethodName, State = p.State });
+                copy.persistent.Add(new Persistent { Target = map(p.Target), MethodName = p.MethodName });
             }
             return copy;
         }

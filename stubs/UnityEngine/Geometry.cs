@@ -56,43 +56,13 @@ namespace UnityEngine
             }
         }
 
-        public Vector2 min => new Vector2(xMin, yMin);
+        public float xMin => Math.Min(x, x + width);
 
-        public Vector2 max => new Vector2(xMax, yMax);
+        public float yMin => Math.Min(y, y + height);
 
-        public float xMin
-        {
-            get { return Math.Min(x, x + width); }
-            set
-            {
-                float old = xMax;
-                x = value;
-                width = old - x;
-            }
-        }
+        public float xMax => Math.Max(x, x + width);
 
-        public float yMin
-        {
-            get { return Math.Min(y, y + height); }
-            set
-            {
-                float old = yMax;
-                y = value;
-                height = old - y;
-            }
-        }
-
-        public float xMax
-        {
-            get { return Math.Max(x, x + width); }
-            set { width = value - x; }
-        }
-
-        public float yMax
-        {
-            get { return Math.Max(y, y + height); }
-            set { height = value - y; }
-        }
+        public float yMax => Math.Max(y, y + height);
 
         public bool Contains(Vector2 point)
         {
@@ -283,20 +253,6 @@ namespace UnityEngine
         public static int NameToLayer(string layerName)
         {
             return layerName != null && layers.TryGetValue(layerName, out int layer) ? layer : -1;
-        }
-
-        public static int GetMask(params string[] layerNames)
-        {
-            int m = 0;
-            foreach (string n in layerNames)
-            {
-                int layer = NameToLayer(n);
-                if (layer >= 0)
-                {
-                    m |= 1 << layer;
-                }
-            }
-            return m;
         }
     }
 }

@@ -97,56 +97,19 @@ namespace UnityEngine
     public static class Input
     {
         private static readonly HashSet<KeyCode> queuedPresses = new HashSet<KeyCode>();
-        private static readonly Dictionary<KeyCode, bool> queuedHolds = new Dictionary<KeyCode, bool>();
         private static readonly HashSet<KeyCode> down = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> up = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> releaseNext = new HashSet<KeyCode>();
-        internal static readonly Dictionary<string, float> Axes = new Dictionary<string, float>();
 
         internal static void QueuePress(KeyCode key)
         {
             queuedPresses.Add(key);
         }
 
-        internal static void QueueHold(KeyCode key, bool value)
-        {
-            queuedHolds[key] = value;
-        }
-
-        // Keys pressed once are down and held in the coming frame and released (GetKeyUp) in the one after.
+        // Keys pressed once are down (and held) in the coming frame only.
         internal static void BeginFrame()
         {
             down.Clear();
-            up.Clear();
-            foreach (KeyCode key in releaseNext)
-            {
-                held.Remove(key);
-                up.Add(key);
-            }
-            releaseNext.Clear();
-            foreach (KeyCode key in queuedPresses)
-            {
-                down.Add(key);
-                held.Add(key);
-                if (!queuedHolds.TryGetValue(key, out bool h) || !h)
-                {
-                    releaseNext.Add(key);
-                }
-            }
+            down.UnionWith(queuedPresses);
             queuedPresses.Clear();
-            foreach (var pair in queuedHolds)
-            {
-                if (pair.Value && held.Add(pair.Key))
-                {
-                    down.Add(pair.Key);
-                }
-                else if (!pair.Value && held.Remove(pair.Key))
-                {
-                    up.Add(pair.Key);
-                }
-            }
-            queuedHolds.Clear();
         }
 
         internal static void EndFrame()
@@ -155,7 +118,7 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key)
         {
-            return held.Contains(key);
+            return down.Contains(key);
         }
 
         public static bool GetKeyDown(KeyCode key)
@@ -163,29 +126,10 @@ namespace UnityEngine
             return down.Contains(key);
         }
 
-        public static bool GetKeyUp(KeyCode key)
-        {
-            return up.Contains(key);
-        }
-
-        public static bool GetMouseButton(int button)
-        {
-            return GetKey(KeyCode.Mouse0 + button);
-        }
-
-        public static bool GetMouseButtonDown(int button)
-        {
-            return GetKeyDown(KeyCode.Mouse0 + button);
-        }
-
-        public static bool GetMouseButtonUp(int button)
-        {
-            return GetKeyUp(KeyCode.Mouse0 + button);
-        }
-
+        // No axis (mouse movement, scroll wheel) is ever driven here.
         public static float GetAxis(string axisName)
         {
-            return Axes.TryGetValue(axisName, out float v) ? v : 0f;
+            return 0f;
         }
     }
 }

@@ -1,6 +1,5 @@
-// Stand-in for the engine's particle system: modules as data; Play, Stop and Emit are only recorded.
+// Stand-in for the engine's particle system: modules as data; Play, Stop, Clear and Emit draw nothing here.
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -32,9 +31,6 @@ namespace UnityEngine
             internal bool PlayOnAwake = true;
             internal bool Loop = true;
             internal MinMaxCurve StartSpeed = 5f;
-            internal MinMaxCurve StartSize = 1f;
-            internal MinMaxCurve StartLifetime = 5f;
-            internal MinMaxGradient StartColor = Color.white;
             internal bool EmissionEnabled = true;
             internal bool ShapeEnabled = true;
             internal bool ColorEnabled;
@@ -47,8 +43,6 @@ namespace UnityEngine
         }
 
         internal readonly Data D = new Data();
-        private readonly List<float> expiries = new List<float>();
-        private bool playing;
 
         public MainModule main => new MainModule(this);
 
@@ -62,55 +56,20 @@ namespace UnityEngine
 
         public LimitVelocityOverLifetimeModule limitVelocityOverLifetime => new LimitVelocityOverLifetimeModule(this);
 
-        public bool isPlaying
-        {
-            get { return playing; }
-        }
-
-        // Emitted particles whose lifetime has not run out.
-        public int particleCount
-        {
-            get
-            {
-                expiries.RemoveAll(t => t <= Time.time);
-                return expiries.Count;
-            }
-        }
-
         public void Play()
         {
-            playing = true;
         }
 
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
-            playing = false;
-            if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear)
-            {
-                expiries.Clear();
-            }
         }
 
         public void Clear()
         {
-            expiries.Clear();
         }
 
         public void Emit(EmitParams emitParams, int count)
         {
-            float life = emitParams.startLifetimeSet ? emitParams.startLifetime : D.StartLifetime.constant;
-            for (int i = 0; i < count; i++)
-            {
-                if (expiries.Count >= D.MaxParticles)
-                {
-                    expiries.RemoveAll(t => t <= Time.time);
-                    if (expiries.Count >= D.MaxParticles)
-                    {
-                        break;
-                    }
-                }
-                expiries.Add(Time.time + life);
-            }
         }
 
         public struct EmitParams
@@ -120,8 +79,6 @@ namespace UnityEngine
             private Color32 color;
             private float size;
             private float lifetime;
-
-            internal bool startLifetimeSet;
 
             public Vector3 position
             {
@@ -150,11 +107,7 @@ namespace UnityEngine
             public float startLifetime
             {
                 get { return lifetime; }
-                set
-                {
-                    lifetime = value;
-                    startLifetimeSet = true;
-                }
+                set { lifetime = value; }
             }
         }
 
@@ -246,24 +199,6 @@ namespace UnityEngine
             {
                 get { return ps.D.StartSpeed; }
                 set { ps.D.StartSpeed = value; }
-            }
-
-            public MinMaxCurve startSize
-            {
-                get { return ps.D.StartSize; }
-                set { ps.D.StartSize = value; }
-            }
-
-            public MinMaxCurve startLifetime
-            {
-                get { return ps.D.StartLifetime; }
-                set { ps.D.StartLifetime = value; }
-            }
-
-            public MinMaxGradient startColor
-            {
-                get { return ps.D.StartColor; }
-                set { ps.D.StartColor = value; }
             }
         }
 

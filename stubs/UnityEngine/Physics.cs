@@ -33,11 +33,6 @@ namespace UnityEngine
         {
             get { return collider == null ? null : collider.transform; }
         }
-
-        public Rigidbody rigidbody
-        {
-            get { return collider == null ? null : collider.attachedRigidbody; }
-        }
     }
 
     public class Collider : Component
@@ -67,11 +62,6 @@ namespace UnityEngine
                 boundsWorld = Physics.TransformBounds(local, transform);
             }
             return boundsWorld;
-        }
-
-        public Rigidbody attachedRigidbody
-        {
-            get { return GetComponentInParent<Rigidbody>(); }
         }
 
         // The collider's world-space axis-aligned box.
@@ -186,8 +176,6 @@ namespace UnityEngine
     public sealed class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
-
-        public bool convex { get; set; }
 
         public override Bounds bounds
         {
@@ -499,19 +487,6 @@ namespace UnityEngine
                 }
             }
             return false;
-        }
-
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var list = new List<Collider>();
-            foreach (Collider col in Candidates(layerMask, queryTriggerInteraction))
-            {
-                if (Overlaps(col, position, radius))
-                {
-                    list.Add(col);
-                }
-            }
-            return list.ToArray();
         }
 
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)

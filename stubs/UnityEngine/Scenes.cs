@@ -31,11 +31,6 @@ namespace UnityEngine.SceneManagement
             get { return data?.Name; }
         }
 
-        public int buildIndex
-        {
-            get { return data == null ? -1 : data.BuildIndex; }
-        }
-
         public int handle
         {
             get { return data == null ? 0 : data.Handle; }
@@ -93,11 +88,6 @@ namespace UnityEngine.SceneManagement
             {
                 ActiveData.Name = name;
             }
-        }
-
-        public static Scene GetActiveScene()
-        {
-            return new Scene(ActiveData);
         }
 
         public static void LoadScene(int sceneBuildIndex)
@@ -195,19 +185,6 @@ namespace UnityEngine
 {
     public static class Resources
     {
-        internal static readonly Dictionary<string, Object> Registered = new Dictionary<string, Object>();
-
-        // Only objects registered with StandIn.RegisterResource are found.
-        public static T Load<T>(string path) where T : Object
-        {
-            return Load(path) as T;
-        }
-
-        public static Object Load(string path)
-        {
-            return Registered.TryGetValue(path, out Object o) && o != null ? o : null;
-        }
-
         // Live objects, inactive ones, prefabs/assets and other live Objects of the type.
         public static T[] FindObjectsOfTypeAll<T>() where T : Object
         {

@@ -59,34 +59,16 @@ namespace UnityEngine
             get { return Loop.Stopped; }
         }
 
-        // The key is down in the coming frame (GetKeyDown and GetKey true in it, GetKeyUp in the one after).
+        // The key is down in the coming frame (GetKeyDown and GetKey true in it).
         public static void PressKey(KeyCode key)
         {
             Input.QueuePress(key);
-        }
-
-        // Holds a key down from the coming frame on (held = true) or releases it (held = false).
-        public static void HoldKey(KeyCode key, bool held)
-        {
-            Input.QueueHold(key, held);
         }
 
         // The mouse button (0 left, 1 right, 2 middle) is pressed in the coming frame.
         public static void PressMouse(int button)
         {
             PressKey(KeyCode.Mouse0 + button);
-        }
-
-        // Holds a mouse button from the coming frame on, or releases it.
-        public static void HoldMouse(int button, bool held)
-        {
-            HoldKey(KeyCode.Mouse0 + button, held);
-        }
-
-        // Sets the value Input.GetAxis returns for an axis name (e.g. "Mouse ScrollWheel").
-        public static void SetAxis(string axis, float value)
-        {
-            Input.Axes[axis] = value;
         }
 
         // Queues a click on an IMGUI button: the index-th button of the last frame whose text is `label`
@@ -121,13 +103,6 @@ namespace UnityEngine
         {
             System.IO.Directory.CreateDirectory(path);
             Application.persistentDataPath = path;
-        }
-
-        // Sets Screen.width and Screen.height (default 1920 x 1080).
-        public static void SetScreenSize(int width, int height)
-        {
-            Screen.width = width;
-            Screen.height = height;
         }
 
         // Receives every Debug.Log* line (type, text). The default writes "[Type] text" to the console.
@@ -253,12 +228,6 @@ namespace UnityEngine
         public static void AddPersistentListener(Events.UnityEventBase ev, Object target, string methodName)
         {
             ev.AddPersistent(target, methodName);
-        }
-
-        // Registers an object Resources.Load(path) returns.
-        public static void RegisterResource(string path, Object asset)
-        {
-            Resources.Registered[path] = asset;
         }
 
         // Adds a scene to the build list (index = order of adding) so SceneManager.LoadScene finds it by

@@ -55,16 +55,6 @@ namespace UnityEngine
             }
         }
 
-        public int childCount
-        {
-            get { return Children.Count; }
-        }
-
-        public Transform GetChild(int index)
-        {
-            return Children[index];
-        }
-
         public void SetParent(Transform parent)
         {
             SetParent(parent, true);
@@ -284,11 +274,6 @@ namespace UnityEngine
         public Vector3 InverseTransformPoint(Vector3 position)
         {
             return worldToLocalMatrix.MultiplyPoint3x4(position);
-        }
-
-        public Vector3 TransformDirection(Vector3 direction)
-        {
-            return rotation * direction;
         }
 
         public void Rotate(Vector3 eulers)

@@ -39,17 +39,6 @@ public partial class Packet : IDisposable
         readableBuffer = buffer.ToArray();
     }
 
-    /// <summary>Puts the byte count in front (the stream framing).</summary>
-    public void WriteLength()
-    {
-        buffer.InsertRange(0, Little(BitConverter.GetBytes(buffer.Count)));
-    }
-
-    public void InsertInt(int value)
-    {
-        buffer.InsertRange(0, Little(BitConverter.GetBytes(value)));
-    }
-
     public byte[] ToArray()
     {
         readableBuffer = buffer.ToArray();
@@ -178,29 +167,14 @@ public partial class Packet : IDisposable
         return part;
     }
 
-    public byte ReadByte(bool moveReadPos = true)
-    {
-        return Take(1, moveReadPos, "byte")[0];
-    }
-
     public byte[] ReadBytes(int length, bool moveReadPos = true)
     {
         return Take(length, moveReadPos, "byte[]");
     }
 
-    public short ReadShort(bool moveReadPos = true)
-    {
-        return BitConverter.ToInt16(Little(Take(2, moveReadPos, "short")), 0);
-    }
-
     public int ReadInt(bool moveReadPos = true)
     {
         return BitConverter.ToInt32(Little(Take(4, moveReadPos, "int")), 0);
-    }
-
-    public long ReadLong(bool moveReadPos = true)
-    {
-        return BitConverter.ToInt64(Little(Take(8, moveReadPos, "long")), 0);
     }
 
     public ulong ReadULong(bool moveReadPos = true)
@@ -234,17 +208,6 @@ public partial class Packet : IDisposable
     {
         int start = readPos;
         Vector3 value = new Vector3(ReadFloat(), ReadFloat(), ReadFloat());
-        if (!moveReadPos)
-        {
-            readPos = start;
-        }
-        return value;
-    }
-
-    public Quaternion ReadQuaternion(bool moveReadPos = true)
-    {
-        int start = readPos;
-        Quaternion value = new Quaternion(ReadFloat(), ReadFloat(), ReadFloat(), ReadFloat());
         if (!moveReadPos)
         {
             readPos = start;

@@ -68,12 +68,4 @@ public partial class ConsistentRandom : Random
         }
         return minValue + (int)(Sample() * ((long)maxValue - minValue));
     }
-
-    public override void NextBytes(byte[] buffer)
-    {
-        for (int i = 0; i < buffer.Length; i++)
-        {
-            buffer[i] = (byte)(NextBits() >> 56);
-        }
-    }
 }

@@ -12,22 +12,8 @@ public static partial class GameStandIn
             return "Not in a match.";
         }
         string wanted = (word ?? "").Trim().ToLowerInvariant();
-        HitableResource target = null;
-        float best = float.MaxValue;
-        foreach (HitableResource resource in Object.FindObjectsOfType<HitableResource>())
-        {
-            string name = (resource.entityName ?? "") + " " + resource.gameObject.name;
-            if (resource.hp <= 0 || !name.ToLowerInvariant().Contains(wanted))
-            {
-                continue;
-            }
-            float d = (resource.transform.position - me.transform.position).sqrMagnitude;
-            if (d < best)
-            {
-                best = d;
-                target = resource;
-            }
-        }
+        HitableResource target = Nearest(Object.FindObjectsOfType<HitableResource>(), me.transform.position,
+            resource => resource.hp > 0 && ((resource.entityName ?? "") + " " + resource.gameObject.name).ToLowerInvariant().Contains(wanted));
         if (target == null)
         {
             return "No " + word + " around.";

@@ -55,10 +55,7 @@ public partial class LootContainerInteract : MonoBehaviour, Interactable, Shared
         {
             return;
         }
-        Vector3 at = transform.position + Vector3.up * 1.5f;
-        int objectId = ItemManager.Instance.GetNextId();
-        ItemManager.Instance.DropPowerupAtPosition(powerup.id, at, objectId);
-        ServerSend.DropPowerupAtPosition(powerup.id, objectId, at);
+        ItemManager.Instance.ServerDropPowerup(powerup.id, transform.position + Vector3.up * 1.5f);
     }
 
     /// <summary>Every machine: the chest is open and no longer usable (its interaction is removed).</summary>

@@ -40,9 +40,7 @@ public partial class LootExtra
             while (left > 0)
             {
                 int portion = Mathf.Min(left, stack);
-                int objectId = ItemManager.Instance.GetNextId();
-                ItemManager.Instance.DropItemAtPosition(drop.Key.id, portion, at, objectId);
-                ServerSend.DropItemAtPosition(drop.Key.id, portion, objectId, at);
+                ItemManager.Instance.ServerDropItem(drop.Key.id, portion, at);
                 left -= portion;
                 at += Vector3.up * 0.5f;
             }

@@ -26,7 +26,6 @@ public partial class MobType : ScriptableObject
     public int id;
     public MobBehaviour behaviour = MobBehaviour.Enemy;
     public GameObject mobPrefab;
-    public Weakness[] weaknesses = new Weakness[0];
     public bool boss;
     /// <summary>What the creature leaves behind when it dies (may be null).</summary>
     public LootDrop loot;

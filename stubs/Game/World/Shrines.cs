@@ -4,24 +4,16 @@ using System.Runtime.CompilerServices;
 using UnityEngine;
 
 /// <summary>
-/// A battle shrine: using it makes the host spawn a group of creatures around it; once all of them
-/// are dead the host drops powerups and the shrine is spent on every machine.
+/// What the three shrines share: an id every machine knows, a use that asks the host until the shrine
+/// is started, and summoning a creature on the ground near it.
 /// </summary>
-public partial class ShrineInteractable : MonoBehaviour, Interactable, SharedObject
+public abstract class ShrineBase : MonoBehaviour, Interactable, SharedObject
 {
-    public MobType mobType;
-    public int mobCount = 3;
-    public float spawnRadius = 10f;
-    /// <summary>Powerups dropped when the battle is won.</summary>
-    public int rewards = 2;
-    public bool started;
-    public bool finished;
-    private int[] mobIds;
-    private int id = -1;
+    protected int id = -1;
 
     public void Interact()
     {
-        if (started)
+        if (IsStarted())
         {
             return;
         }
@@ -32,9 +24,67 @@ public partial class ShrineInteractable : MonoBehaviour, Interactable, SharedObj
     {
     }
 
+    public abstract void ServerExecute(int fromClient);
+
+    public abstract void AllExecute();
+
+    public void RemoveObject()
+    {
+        Destroy(transform.root.gameObject);
+    }
+
+    public abstract string GetName();
+
+    public abstract bool IsStarted();
+
+    public void SetId(int id)
+    {
+        this.id = id;
+    }
+
+    public int GetId()
+    {
+        return id;
+    }
+
+    /// <summary>Host: spawns a creature of this type on the ground near point; returns its id.</summary>
+    protected static int Summon(MobType type, Vector3 point, float bossMultiplier, Mob.BossType bossType, int guardianType)
+    {
+        int mobId = MobManager.Instance.GetNextId();
+        MobSpawner.Instance.ServerSpawnNewMob(mobId, type.id, GroundNear(point), 1f, bossMultiplier, bossType, guardianType);
+        return mobId;
+    }
+
+    /// <summary>The ground below a point (the point itself when there is none).</summary>
+    private static Vector3 GroundNear(Vector3 point)
+    {
+        RaycastHit hit;
+        if (Physics.Raycast(new Vector3(point.x, point.y + 60f, point.z), Vector3.down, out hit, 400f, 1 << 9, QueryTriggerInteraction.Ignore))
+        {
+            return hit.point + Vector3.up * 0.2f;
+        }
+        return point;
+    }
+}
+
+/// <summary>
+/// A battle shrine: using it makes the host spawn a group of creatures around it; once all of them
+/// are dead the host drops powerups and the shrine is spent on every machine.
+/// </summary>
+public partial class ShrineInteractable : ShrineBase
+{
+    public MobType mobType;
+    public int mobCount = 3;
+    public float spawnRadius = 10f;
+    /// <summary>Powerups dropped when the battle is won.</summary>
+    public int rewards = 2;
+    public bool started;
+    public bool finished;
+    private int[] mobIds;
+
     /// <summary>Host: spawns the battle's creatures and starts the shrine on every machine.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ServerExecute(int fromClient)
+    public override void ServerExecute(int fromClient)
     {
         if (started || mobType == null || MobManager.Instance == null || MobSpawner.Instance == null)
         {
@@ -44,15 +94,13 @@ public partial class ShrineInteractable : MonoBehaviour, Interactable, SharedObj
         for (int i = 0; i < ids.Length; i++)
         {
             float angle = i * Mathf.PI * 2f / ids.Length;
-            Vector3 at = ShrineBoss.GroundNear(transform.position + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * spawnRadius);
-            ids[i] = MobManager.Instance.GetNextId();
-            MobSpawner.Instance.ServerSpawnNewMob(ids[i], mobType.id, at, 1f, 1f, Mob.BossType.None, -1);
+            ids[i] = Summon(mobType, transform.position + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * spawnRadius, 1f, Mob.BossType.None, -1);
         }
         StartShrine(ids);
         ServerSend.ShrineStart(ids, id);
     }
 
-    public void AllExecute()
+    public override void AllExecute()
     {
     }
 
@@ -91,39 +139,21 @@ public partial class ShrineInteractable : MonoBehaviour, Interactable, SharedObj
                 {
                     continue;
                 }
-                Vector3 at = transform.position + Vector3.up * (1.5f + i * 0.5f);
-                int objectId = ItemManager.Instance.GetNextId();
-                ItemManager.Instance.DropPowerupAtPosition(powerup.id, at, objectId);
-                ServerSend.DropPowerupAtPosition(powerup.id, objectId, at);
+                ItemManager.Instance.ServerDropPowerup(powerup.id, transform.position + Vector3.up * (1.5f + i * 0.5f));
             }
         }
         // The shrine stands on, spent: it can no longer be used.
         Destroy(this);
     }
 
-    public void RemoveObject()
-    {
-        Destroy(transform.root.gameObject);
-    }
-
-    public string GetName()
+    public override string GetName()
     {
         return started ? "Battle in progress" : "Start battle";
     }
 
-    public bool IsStarted()
+    public override bool IsStarted()
     {
         return started;
-    }
-
-    public void SetId(int id)
-    {
-        this.id = id;
-    }
-
-    public int GetId()
-    {
-        return id;
     }
 }
 
@@ -131,7 +161,7 @@ public partial class ShrineInteractable : MonoBehaviour, Interactable, SharedObj
 /// A boss shrine: using it destroys the shrine on every machine and the host summons its boss
 /// where it stood.
 /// </summary>
-public partial class ShrineBoss : MonoBehaviour, Interactable, SharedObject
+public partial class ShrineBoss : ShrineBase
 {
     public MobType boss;
     /// <summary>Played where the shrine breaks (a prefab).</summary>
@@ -140,36 +170,21 @@ public partial class ShrineBoss : MonoBehaviour, Interactable, SharedObject
     public float bossMultiplier = 1f;
     private bool started;
     private bool summoned;
-    private int id = -1;
-
-    public void Interact()
-    {
-        if (started || summoned)
-        {
-            return;
-        }
-        ClientSend.Interact(id);
-    }
-
-    public void LocalExecute()
-    {
-    }
 
     /// <summary>Host: summons the boss in front of the shrine, once.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ServerExecute(int fromClient)
+    public override void ServerExecute(int fromClient)
     {
         if (summoned || boss == null || MobManager.Instance == null || MobSpawner.Instance == null)
         {
             return;
         }
         summoned = true;
-        Vector3 at = GroundNear(transform.position + transform.forward * 6f);
-        MobSpawner.Instance.ServerSpawnNewMob(MobManager.Instance.GetNextId(), boss.id, at, 1f, bossMultiplier, Mob.BossType.BossShrine, -1);
+        Summon(boss, transform.position + transform.forward * 6f, bossMultiplier, Mob.BossType.BossShrine, -1);
     }
 
     /// <summary>Every machine: the shrine breaks and leaves the world.</summary>
-    public void AllExecute()
+    public override void AllExecute()
     {
         if (started)
         {
@@ -187,40 +202,14 @@ public partial class ShrineBoss : MonoBehaviour, Interactable, SharedObject
         Destroy(transform.root.gameObject);
     }
 
-    public void RemoveObject()
-    {
-        Destroy(transform.root.gameObject);
-    }
-
-    public string GetName()
+    public override string GetName()
     {
         return boss != null ? "Summon " + boss.name : "Boss shrine";
     }
 
-    public bool IsStarted()
+    public override bool IsStarted()
     {
         return started || summoned;
-    }
-
-    public void SetId(int id)
-    {
-        this.id = id;
-    }
-
-    public int GetId()
-    {
-        return id;
-    }
-
-    /// <summary>The ground below a point (the point itself when there is none).</summary>
-    internal static Vector3 GroundNear(Vector3 point)
-    {
-        RaycastHit hit;
-        if (Physics.Raycast(new Vector3(point.x, point.y + 60f, point.z), Vector3.down, out hit, 400f, 1 << 9, QueryTriggerInteraction.Ignore))
-        {
-            return hit.point + Vector3.up * 0.2f;
-        }
-        return point;
     }
 }
 
@@ -228,41 +217,26 @@ public partial class ShrineBoss : MonoBehaviour, Interactable, SharedObject
 /// A guardian's shrine: using it makes the host summon that guardian (its number travels as the
 /// creature's guardianType). The shrine is spent on every machine.
 /// </summary>
-public partial class ShrineGuardian : MonoBehaviour, Interactable, SharedObject
+public partial class ShrineGuardian : ShrineBase
 {
     public MobType guardian;
     public int guardianType;
     /// <summary>Shown on the map once the ship has revealed the guardians.</summary>
     public bool marked;
     private bool started;
-    private int id = -1;
-
-    public void Interact()
-    {
-        if (started)
-        {
-            return;
-        }
-        ClientSend.Interact(id);
-    }
-
-    public void LocalExecute()
-    {
-    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ServerExecute(int fromClient)
+    public override void ServerExecute(int fromClient)
     {
         if (started || guardian == null || MobManager.Instance == null || MobSpawner.Instance == null)
         {
             return;
         }
-        Vector3 at = ShrineBoss.GroundNear(transform.position + transform.forward * 8f);
-        MobSpawner.Instance.ServerSpawnNewMob(MobManager.Instance.GetNextId(), guardian.id, at, 1f, 1f, Mob.BossType.BossShrine, guardianType);
+        Summon(guardian, transform.position + transform.forward * 8f, 1f, Mob.BossType.BossShrine, guardianType);
     }
 
     /// <summary>Every machine: the shrine is spent (its interaction is removed).</summary>
-    public void AllExecute()
+    public override void AllExecute()
     {
         if (started)
         {
@@ -272,28 +246,13 @@ public partial class ShrineGuardian : MonoBehaviour, Interactable, SharedObject
         Destroy(this);
     }
 
-    public void RemoveObject()
-    {
-        Destroy(transform.root.gameObject);
-    }
-
-    public string GetName()
+    public override string GetName()
     {
         return guardian != null ? "Awaken the " + guardian.name : "Guardian shrine";
     }
 
-    public bool IsStarted()
+    public override bool IsStarted()
     {
         return started;
-    }
-
-    public void SetId(int id)
-    {
-        this.id = id;
-    }
-
-    public int GetId()
-    {
-        return id;
     }
 }

@@ -185,6 +185,18 @@ internal static class WorldPrefabs
         return prefabs.TryGetValue(name, out asset) && asset != null ? asset : null;
     }
 
+    /// <summary>The prefab made under this name before, else the one make builds now (kept for next time).</summary>
+    private static GameObject Prefab(string name, System.Func<GameObject> make)
+    {
+        GameObject prefab = Cached(name);
+        if (prefab == null)
+        {
+            prefab = make();
+            prefabs[name] = prefab;
+        }
+        return prefab;
+    }
+
     private static MobType Creature(string name, MobType.MobBehaviour behaviour, int hp, int damage, float speed, float reach,
         Color color, float size, params LootDrop.LootItems[] loot)
     {
@@ -224,117 +236,101 @@ internal static class WorldPrefabs
 
     private static GameObject Tree(string name, string wood, Color leaves)
     {
-        GameObject tree = Cached(name);
-        if (tree != null)
+        return Prefab(name, () =>
         {
+            // One trunk-shaped body, half of it below the ground.
+            GameObject tree = Part(null, PrimitiveType.Cylinder, name, Vector3.zero, new Vector3(1.6f, 8f, 1.6f), leaves, ObjectLayer);
+            HitableTree hitable = tree.AddComponent<HitableTree>();
+            hitable.entityName = name;
+            hitable.maxHp = hitable.hp = 100;
+            hitable.compatibleItem = InventoryItem.ItemType.Axe;
+            hitable.minTier = 0;
+            hitable.dropItem = Item(wood);
+            itemLinks.Add(() => hitable.dropItem = Item(wood));
+            hitable.dropTable = Table(Loot(wood, 3, 6, 1f), Loot("Apple", 1, 2, name == "Oak Tree" ? 0.4f : 0f));
             return tree;
-        }
-        // One trunk-shaped body, half of it below the ground.
-        tree = Part(null, PrimitiveType.Cylinder, name, Vector3.zero, new Vector3(1.6f, 8f, 1.6f), leaves, ObjectLayer);
-        prefabs[name] = tree;
-        HitableTree hitable = tree.AddComponent<HitableTree>();
-        hitable.entityName = name;
-        hitable.maxHp = hitable.hp = 100;
-        hitable.compatibleItem = InventoryItem.ItemType.Axe;
-        hitable.minTier = 0;
-        hitable.dropItem = Item(wood);
-        itemLinks.Add(() => hitable.dropItem = Item(wood));
-        hitable.dropTable = Table(Loot(wood, 3, 6, 1f), Loot("Apple", 1, 2, name == "Oak Tree" ? 0.4f : 0f));
-        return tree;
+        });
     }
 
     private static GameObject Rock(string name, string drop, int tier, int hp, Color color)
     {
-        GameObject rock = Cached(name);
-        if (rock != null)
+        return Prefab(name, () =>
         {
+            GameObject rock = Part(null, PrimitiveType.Sphere, name, Vector3.zero, new Vector3(3f, 2.4f, 3f), color, ObjectLayer);
+            HitableRock hitable = rock.AddComponent<HitableRock>();
+            hitable.entityName = name;
+            hitable.maxHp = hitable.hp = hp;
+            hitable.compatibleItem = InventoryItem.ItemType.Pickaxe;
+            hitable.minTier = tier;
+            hitable.dropItem = Item(drop);
+            itemLinks.Add(() => hitable.dropItem = Item(drop));
+            hitable.dropTable = Table(Loot(drop, 2, 4, 1f), Loot("Flint", 1, 2, name == "Rock" ? 0.5f : 0f));
+            hitable.SetDefaultScale(rock.transform.localScale);
             return rock;
-        }
-        rock = Part(null, PrimitiveType.Sphere, name, Vector3.zero, new Vector3(3f, 2.4f, 3f), color, ObjectLayer);
-        prefabs[name] = rock;
-        HitableRock hitable = rock.AddComponent<HitableRock>();
-        hitable.entityName = name;
-        hitable.maxHp = hitable.hp = hp;
-        hitable.compatibleItem = InventoryItem.ItemType.Pickaxe;
-        hitable.minTier = tier;
-        hitable.dropItem = Item(drop);
-        itemLinks.Add(() => hitable.dropItem = Item(drop));
-        hitable.dropTable = Table(Loot(drop, 2, 4, 1f), Loot("Flint", 1, 2, name == "Rock" ? 0.5f : 0f));
-        hitable.SetDefaultScale(rock.transform.localScale);
-        return rock;
+        });
     }
 
     private static GameObject LootChest(string name, int price, float white, float blue, float gold)
     {
-        GameObject chest = Cached(name);
-        if (chest != null)
+        return Prefab(name, () =>
         {
+            GameObject chest = Asset(name);
+            LootContainerInteract loot = chest.AddComponent<LootContainerInteract>();
+            loot.price = price;
+            loot.white = white;
+            loot.blue = blue;
+            loot.gold = gold;
+            Part(chest, PrimitiveType.Cube, "Box", Vector3.up * 0.6f, new Vector3(1.6f, 1.2f, 1.1f), new Color(0.6f, 0.4f, 0.2f), ObjectLayer);
             return chest;
-        }
-        chest = Asset(name);
-        LootContainerInteract loot = chest.AddComponent<LootContainerInteract>();
-        loot.price = price;
-        loot.white = white;
-        loot.blue = blue;
-        loot.gold = gold;
-        Part(chest, PrimitiveType.Cube, "Box", Vector3.up * 0.6f, new Vector3(1.6f, 1.2f, 1.1f), new Color(0.6f, 0.4f, 0.2f), ObjectLayer);
-        return chest;
+        });
     }
 
     private static GameObject BattleShrine()
     {
-        GameObject shrine = Cached("Battle Shrine");
-        if (shrine != null)
+        return Prefab("Battle Shrine", () =>
         {
+            GameObject shrine = Asset("Battle Shrine");
+            ShrineInteractable battle = shrine.AddComponent<ShrineInteractable>();
+            battle.mobType = Mob("Goblin");
+            battle.mobCount = 3;
+            Part(shrine, PrimitiveType.Cylinder, "Altar", Vector3.up * 1f, new Vector3(3f, 1f, 3f), new Color(0.6f, 0.2f, 0.2f), ObjectLayer);
             return shrine;
-        }
-        shrine = Asset("Battle Shrine");
-        ShrineInteractable battle = shrine.AddComponent<ShrineInteractable>();
-        battle.mobType = Mob("Goblin");
-        battle.mobCount = 3;
-        Part(shrine, PrimitiveType.Cylinder, "Altar", Vector3.up * 1f, new Vector3(3f, 1f, 3f), new Color(0.6f, 0.2f, 0.2f), ObjectLayer);
-        return shrine;
+        });
     }
 
     private static GameObject BossShrine(string boss)
     {
         string name = boss + " Shrine";
-        GameObject shrine = Cached(name);
-        if (shrine != null)
+        return Prefab(name, () =>
         {
+            GameObject shrine = Asset(name);
+            ShrineBoss summon = shrine.AddComponent<ShrineBoss>();
+            summon.boss = Mob(boss);
+            summon.destroyShrineFx = Cached("Shrine Destruction") ?? Asset("Shrine Destruction");
+            Part(shrine, PrimitiveType.Cube, "Pillar", Vector3.up * 2.5f, new Vector3(2f, 5f, 2f), new Color(0.4f, 0.35f, 0.45f), ObjectLayer);
             return shrine;
-        }
-        shrine = Asset(name);
-        ShrineBoss summon = shrine.AddComponent<ShrineBoss>();
-        summon.boss = Mob(boss);
-        summon.destroyShrineFx = Cached("Shrine Destruction") ?? Asset("Shrine Destruction");
-        Part(shrine, PrimitiveType.Cube, "Pillar", Vector3.up * 2.5f, new Vector3(2f, 5f, 2f), new Color(0.4f, 0.35f, 0.45f), ObjectLayer);
-        return shrine;
+        });
     }
 
     private static GameObject GuardianShrine()
     {
-        GameObject shrine = Cached("Guardian Shrine");
-        if (shrine != null)
+        return Prefab("Guardian Shrine", () =>
         {
+            GameObject shrine = Asset("Guardian Shrine");
+            ShrineGuardian guardian = shrine.AddComponent<ShrineGuardian>();
+            guardian.guardian = Mob("Guardian");
+            Part(shrine, PrimitiveType.Cube, "Gate", Vector3.up * 3f, new Vector3(4f, 6f, 1.5f), new Color(0.2f, 0.3f, 0.6f), ObjectLayer);
             return shrine;
-        }
-        shrine = Asset("Guardian Shrine");
-        ShrineGuardian guardian = shrine.AddComponent<ShrineGuardian>();
-        guardian.guardian = Mob("Guardian");
-        Part(shrine, PrimitiveType.Cube, "Gate", Vector3.up * 3f, new Vector3(4f, 6f, 1.5f), new Color(0.2f, 0.3f, 0.6f), ObjectLayer);
-        return shrine;
+        });
     }
 
     private static GameObject Ruins()
     {
-        GameObject ruins = Cached("Stone Ruins");
-        if (ruins != null)
+        return Prefab("Stone Ruins", () =>
         {
+            GameObject ruins = Asset("Stone Ruins");
+            Part(ruins, PrimitiveType.Cube, "Wall", Vector3.up * 1.5f, new Vector3(6f, 3f, 1f), new Color(0.55f, 0.55f, 0.5f), ObjectLayer);
             return ruins;
-        }
-        ruins = Asset("Stone Ruins");
-        Part(ruins, PrimitiveType.Cube, "Wall", Vector3.up * 1.5f, new Vector3(6f, 3f, 1f), new Color(0.55f, 0.55f, 0.5f), ObjectLayer);
-        return ruins;
+        });
     }
 }

@@ -150,31 +150,6 @@ public static class WorldStandIn
         return best;
     }
 
-    /// <summary>
-    /// The usable object (any live component that is an Interactable, the plugin's included)
-    /// nearest to position within maxDistance, or null; distance is how far it is.
-    /// </summary>
-    public static Interactable NearestInteractable(Vector3 position, float maxDistance, out float distance)
-    {
-        Interactable best = null;
-        distance = maxDistance;
-        foreach (MonoBehaviour candidate in Object.FindObjectsOfType<MonoBehaviour>())
-        {
-            Interactable usable = candidate as Interactable;
-            if (usable == null || !candidate.isActiveAndEnabled)
-            {
-                continue;
-            }
-            float d = Vector3.Distance(candidate.transform.position, position);
-            if (d <= distance)
-            {
-                distance = d;
-                best = usable;
-            }
-        }
-        return best;
-    }
-
     /// <summary>Living creatures within radius of position, nearest first.</summary>
     public static List<Mob> MobsNear(Vector3 position, float radius)
     {
@@ -193,19 +168,6 @@ public static class WorldStandIn
         }
         found.Sort((a, b) => Vector3.Distance(a.transform.position, position).CompareTo(Vector3.Distance(b.transform.position, position)));
         return found;
-    }
-
-    /// <summary>One line per living creature near position: "Goblin #12 hp 80/120, 14.2 m".</summary>
-    public static List<string> DescribeMobsNear(Vector3 position, float radius)
-    {
-        var lines = new List<string>();
-        foreach (Mob mob in MobsNear(position, radius))
-        {
-            string name = mob.hitable.entityName != null && mob.hitable.entityName.Length > 0 ? mob.hitable.entityName : mob.name;
-            lines.Add(name + " #" + mob.GetId() + " hp " + mob.hitable.hp + "/" + mob.hitable.maxHp + ", "
-                + Vector3.Distance(mob.transform.position, position).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + " m");
-        }
-        return lines;
     }
 
     /// <summary>

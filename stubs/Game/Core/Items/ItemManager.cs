@@ -83,18 +83,6 @@ public partial class ItemManager : MonoBehaviour
         return null;
     }
 
-    public Powerup GetPowerupByName(string name)
-    {
-        foreach (Powerup powerup in allPowerups.Values)
-        {
-            if (powerup != null && powerup.name == name)
-            {
-                return powerup;
-            }
-        }
-        return null;
-    }
-
     /// <summary>A random powerup: the weights pick the tier (white, blue, gold).</summary>
     public Powerup GetRandomPowerup(float whiteWeight, float blueWeight, float orangeWeight)
     {
@@ -126,26 +114,41 @@ public partial class ItemManager : MonoBehaviour
     public void DropItemAtPosition(int itemId, int amount, Vector3 pos, int objectID)
     {
         InventoryItem template = allItems[itemId];
-        GameObject drop = new GameObject(template.name + " (dropped)");
-        drop.transform.position = pos;
-        drop.layer = 0;
-        Item item = drop.AddComponent<Item>();
-        item.item = template.Clone(amount);
-        item.objectID = objectID;
-        TakeId(objectID);
-        list[objectID] = drop;
+        Drop(template.name + " (dropped)", pos, objectID).item = template.Clone(amount);
     }
 
     public void DropPowerupAtPosition(int powerupId, Vector3 pos, int objectID)
     {
         Powerup powerup = allPowerups[powerupId];
-        GameObject drop = new GameObject(powerup.name + " (powerup)");
+        Drop(powerup.name + " (powerup)", pos, objectID).powerup = powerup;
+    }
+
+    /// <summary>A dropped object on the ground, listed under objectID.</summary>
+    private Item Drop(string name, Vector3 pos, int objectID)
+    {
+        GameObject drop = new GameObject(name);
         drop.transform.position = pos;
         Item item = drop.AddComponent<Item>();
-        item.powerup = powerup;
         item.objectID = objectID;
         TakeId(objectID);
         list[objectID] = drop;
+        return item;
+    }
+
+    /// <summary>Host: drops a stack under a new object id and tells the other machines.</summary>
+    internal void ServerDropItem(int itemId, int amount, Vector3 pos)
+    {
+        int objectID = GetNextId();
+        DropItemAtPosition(itemId, amount, pos, objectID);
+        ServerSend.DropItemAtPosition(itemId, amount, objectID, pos);
+    }
+
+    /// <summary>Host: drops a powerup under a new object id and tells the other machines.</summary>
+    internal void ServerDropPowerup(int powerupId, Vector3 pos)
+    {
+        int objectID = GetNextId();
+        DropPowerupAtPosition(powerupId, pos, objectID);
+        ServerSend.DropPowerupAtPosition(powerupId, objectID, pos);
     }
 
     /// <summary>Removes a dropped object (picked up or despawned).</summary>

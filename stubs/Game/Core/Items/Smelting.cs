@@ -2,16 +2,15 @@
 using UnityEngine;
 
 /// <summary>
-/// Cells: 0 = input, 1 = fuel, 2 = output. On the host, an input of the right process type with fuel
-/// in the fuel cell is processed one at a time; each takes the input's processTime.
+/// What the furnace and the cauldron share. Cells: 0 = input, 1 = fuel, 2 = output. On the host, an
+/// input of the chest's process type with fuel in the fuel cell is processed one at a time; each takes
+/// the input's processTime.
 /// </summary>
-public partial class FurnaceSync : Chest
+public abstract class ProcessingChest : Chest
 {
     public const int InputCell = 0;
     public const int FuelCell = 1;
     public const int OutputCell = 2;
-
-    public InventoryItem.ProcessType processType = InventoryItem.ProcessType.Smelting;
 
     private bool processing;
     private float currentProcessTime;
@@ -19,6 +18,14 @@ public partial class FurnaceSync : Chest
 
     /// <summary>Fuel left from the last unit burned, in seconds.</summary>
     private float fuelLeft;
+
+    /// <summary>The kind of input this chest processes.</summary>
+    protected abstract InventoryItem.ProcessType Processes { get; }
+
+    public bool Processing
+    {
+        get { return processing; }
+    }
 
     protected override void Awake()
     {
@@ -34,7 +41,7 @@ public partial class FurnaceSync : Chest
         }
         InventoryItem input = cells[InputCell];
         InventoryItem output = cells[OutputCell];
-        bool can = input != null && input.amount > 0 && input.processable && input.processType == processType && input.processedItem != null
+        bool can = input != null && input.amount > 0 && input.processable && input.processType == Processes && input.processedItem != null
             && (output == null || (output.id == input.processedItem.id && output.amount < output.max));
         if (!can)
         {
@@ -76,77 +83,22 @@ public partial class FurnaceSync : Chest
         UpdateCell(FuelCell, fuel.id, fuel.amount - 1);
         return true;
     }
+}
 
-    public bool Processing
+/// <summary>The furnace: smelts ore.</summary>
+public partial class FurnaceSync : ProcessingChest
+{
+    protected override InventoryItem.ProcessType Processes
     {
-        get { return processing; }
+        get { return InventoryItem.ProcessType.Smelting; }
     }
 }
 
 /// <summary>The cooking pot: a furnace for food.</summary>
-public partial class CauldronSync : Chest
+public partial class CauldronSync : ProcessingChest
 {
-    public const int InputCell = 0;
-    public const int FuelCell = 1;
-    public const int OutputCell = 2;
-
-    private bool processing;
-    private float currentProcessTime;
-    private float timeToProcess;
-    private float fuelLeft;
-
-    protected override void Awake()
+    protected override InventoryItem.ProcessType Processes
     {
-        chestSize = 3;
-        base.Awake();
-    }
-
-    private void Update()
-    {
-        if (!LocalClient.serverOwner)
-        {
-            return;
-        }
-        InventoryItem input = cells[InputCell];
-        InventoryItem output = cells[OutputCell];
-        bool can = input != null && input.amount > 0 && input.processable && input.processType == InventoryItem.ProcessType.Cooking && input.processedItem != null
-            && (output == null || (output.id == input.processedItem.id && output.amount < output.max));
-        if (!can)
-        {
-            processing = false;
-            currentProcessTime = 0f;
-            return;
-        }
-        if (fuelLeft <= 0f)
-        {
-            InventoryItem fuel = cells[FuelCell];
-            if (fuel == null || fuel.amount <= 0 || fuel.fuel <= 0f)
-            {
-                processing = false;
-                return;
-            }
-            fuelLeft += fuel.fuel;
-            UpdateCell(FuelCell, fuel.id, fuel.amount - 1);
-        }
-        if (!processing)
-        {
-            processing = true;
-            currentProcessTime = 0f;
-            timeToProcess = Mathf.Max(0.1f, input.processTime);
-        }
-        currentProcessTime += Time.deltaTime;
-        fuelLeft -= Time.deltaTime;
-        if (currentProcessTime >= timeToProcess)
-        {
-            processing = false;
-            currentProcessTime = 0f;
-            UpdateCell(InputCell, input.id, input.amount - 1);
-            UpdateCell(OutputCell, input.processedItem.id, output != null ? output.amount + 1 : 1);
-        }
-    }
-
-    public bool Processing
-    {
-        get { return processing; }
+        get { return InventoryItem.ProcessType.Cooking; }
     }
 }

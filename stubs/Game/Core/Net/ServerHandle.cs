@@ -202,9 +202,7 @@ public partial class ServerHandle
         {
             return;
         }
-        int objectID = items.GetNextId();
-        items.DropItemAtPosition(itemId, amount, pos, objectID);
-        ServerSend.DropItemAtPosition(itemId, amount, objectID, pos);
+        items.ServerDropItem(itemId, amount, pos);
     }
 
     /// <summary>The first to ask gets a dropped object; the host keeps the server's record of powerups.</summary>

@@ -200,25 +200,37 @@ public partial class ServerSend
     /// <summary>The host dropped an item stack under objectID; the others create it too.</summary>
     public static void DropItemAtPosition(int itemId, int amount, int objectID, Vector3 pos)
     {
-        using (Packet packet = new Packet((int)ServerPackets.dropItemAtPosition))
+        using (Packet packet = DropItemPacket(itemId, amount, objectID, pos))
         {
-            packet.Write(itemId);
-            packet.Write(amount);
-            packet.Write(objectID);
-            packet.Write(pos);
             SendToOthers(packet);
         }
     }
 
+    private static Packet DropItemPacket(int itemId, int amount, int objectID, Vector3 pos)
+    {
+        Packet packet = new Packet((int)ServerPackets.dropItemAtPosition);
+        packet.Write(itemId);
+        packet.Write(amount);
+        packet.Write(objectID);
+        packet.Write(pos);
+        return packet;
+    }
+
     public static void DropPowerupAtPosition(int powerupId, int objectID, Vector3 pos)
     {
-        using (Packet packet = new Packet((int)ServerPackets.dropPowerupAtPosition))
+        using (Packet packet = DropPowerupPacket(powerupId, objectID, pos))
         {
-            packet.Write(powerupId);
-            packet.Write(objectID);
-            packet.Write(pos);
             SendToOthers(packet);
         }
+    }
+
+    private static Packet DropPowerupPacket(int powerupId, int objectID, Vector3 pos)
+    {
+        Packet packet = new Packet((int)ServerPackets.dropPowerupAtPosition);
+        packet.Write(powerupId);
+        packet.Write(objectID);
+        packet.Write(pos);
+        return packet;
     }
 
     /// <summary>A player got a dropped object: theirs to keep, gone for everyone.</summary>

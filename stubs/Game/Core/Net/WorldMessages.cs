@@ -94,19 +94,9 @@ public partial class ServerSend
                 {
                     continue;
                 }
-                using (Packet packet = item.powerup != null ? new Packet((int)ServerPackets.dropPowerupAtPosition) : new Packet((int)ServerPackets.dropItemAtPosition))
+                using (Packet packet = item.powerup != null ? DropPowerupPacket(item.powerup.id, item.objectID, drop.transform.position)
+                    : DropItemPacket(item.item.id, item.item.amount, item.objectID, drop.transform.position))
                 {
-                    if (item.powerup != null)
-                    {
-                        packet.Write(item.powerup.id);
-                    }
-                    else
-                    {
-                        packet.Write(item.item.id);
-                        packet.Write(item.item.amount);
-                    }
-                    packet.Write(item.objectID);
-                    packet.Write(drop.transform.position);
                     SendTCPData(toClient, packet);
                 }
             }
@@ -162,7 +152,8 @@ public partial class ClientSend
 
 public partial class ServerHandle
 {
-    private static Hitable WorldHitable(int objectId)
+    /// <summary>The hitable part of the world object (resource or building) with this id, or null.</summary>
+    internal static Hitable WorldHitable(int objectId)
     {
         ResourceManager resources = ResourceManager.Instance;
         GameObject root = null;
@@ -256,13 +247,7 @@ public partial class ClientHandle
         int hp = packet.ReadInt();
         int hitEffect = packet.ReadInt();
         packet.ReadVector3();
-        ResourceManager resources = ResourceManager.Instance;
-        GameObject root = null;
-        if (resources == null || (!resources.list.TryGetValue(objectId, out root) && !resources.builds.TryGetValue(objectId, out root)) || root == null)
-        {
-            return;
-        }
-        Hitable hitable = root.GetComponentInChildren<Hitable>();
+        Hitable hitable = ServerHandle.WorldHitable(objectId);
         if (hitable != null)
         {
             hitable.SetHp(hp, hitEffect);

@@ -30,27 +30,10 @@ public static partial class GameStandIn
     private static Chest NearestContainer(string kind)
     {
         string word = (kind ?? "").Trim().ToLowerInvariant();
-        Chest nearest = null;
-        float best = float.MaxValue;
         Vector3 at = Me != null ? Me.transform.position : Vector3.zero;
-        foreach (Chest chest in Object.FindObjectsOfType<Chest>())
-        {
-            string type = chest.GetType().Name.ToLowerInvariant();
-            bool match = word == "furnace" ? chest is FurnaceSync
-                : word == "cauldron" ? chest is CauldronSync
-                : word.Length == 0 || type.Contains(word) || chest.gameObject.name.ToLowerInvariant().Contains(word);
-            if (!match)
-            {
-                continue;
-            }
-            float d = (chest.transform.position - at).sqrMagnitude;
-            if (d < best)
-            {
-                best = d;
-                nearest = chest;
-            }
-        }
-        return nearest;
+        return Nearest(Object.FindObjectsOfType<Chest>(), at, chest => word == "furnace" ? chest is FurnaceSync
+            : word == "cauldron" ? chest is CauldronSync
+            : word.Length == 0 || chest.GetType().Name.ToLowerInvariant().Contains(word) || chest.gameObject.name.ToLowerInvariant().Contains(word));
     }
 
     /// <summary>
@@ -76,9 +59,9 @@ public static partial class GameStandIn
             return "No " + item.name + " carried.";
         }
         int cell = -1;
-        if (chest is FurnaceSync || chest is CauldronSync)
+        if (chest is ProcessingChest)
         {
-            cell = item.processable ? FurnaceSync.InputCell : item.fuel > 0f ? FurnaceSync.FuelCell : -1;
+            cell = item.processable ? ProcessingChest.InputCell : item.fuel > 0f ? ProcessingChest.FuelCell : -1;
         }
         else
         {
@@ -119,12 +102,12 @@ public static partial class GameStandIn
             return "Only the host's own containers can be emptied here.";
         }
         StandNear(chest.transform.position, 2f);
-        bool processor = chest is FurnaceSync || chest is CauldronSync;
+        bool processor = chest is ProcessingChest;
         string taken = "";
         for (int i = 0; i < chest.cells.Length; i++)
         {
             InventoryItem stack = chest.cells[i];
-            if (stack == null || (processor && i != FurnaceSync.OutputCell))
+            if (stack == null || (processor && i != ProcessingChest.OutputCell))
             {
                 continue;
             }
@@ -151,9 +134,8 @@ public static partial class GameStandIn
                 text += " [" + i + "] " + chest.cells[i].name + " x" + chest.cells[i].amount;
             }
         }
-        FurnaceSync furnace = chest as FurnaceSync;
-        CauldronSync cauldron = chest as CauldronSync;
-        if ((furnace != null && furnace.Processing) || (cauldron != null && cauldron.Processing))
+        ProcessingChest processor = chest as ProcessingChest;
+        if (processor != null && processor.Processing)
         {
             text += " (working)";
         }

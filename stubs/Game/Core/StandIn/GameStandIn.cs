@@ -233,6 +233,27 @@ public static partial class GameStandIn
     }
 
     /// <summary>Puts the local player beside a point, facing it.</summary>
+    /// <summary>Of the candidates that pass the test, the one nearest to point, or null.</summary>
+    private static T Nearest<T>(IEnumerable<T> candidates, Vector3 point, System.Func<T, bool> passes) where T : Component
+    {
+        T nearest = null;
+        float best = float.MaxValue;
+        foreach (T candidate in candidates)
+        {
+            if (candidate == null || !passes(candidate))
+            {
+                continue;
+            }
+            float d = (candidate.transform.position - point).sqrMagnitude;
+            if (d < best)
+            {
+                best = d;
+                nearest = candidate;
+            }
+        }
+        return nearest;
+    }
+
     public static void StandNear(Vector3 target, float distance)
     {
         PlayerMovement me = Me;
@@ -307,23 +328,14 @@ public static partial class GameStandIn
         if (word == "item" || word == "drop" || word == "dropped" || word == "powerup")
         {
             Item nearest = null;
-            float best = float.MaxValue;
             if (ItemManager.Instance != null)
             {
+                var items = new List<Item>();
                 foreach (GameObject drop in ItemManager.Instance.list.Values)
                 {
-                    Item item = drop != null ? drop.GetComponent<Item>() : null;
-                    if (item == null || item.pickedUp || (word == "powerup" && item.powerup == null))
-                    {
-                        continue;
-                    }
-                    float d = (drop.transform.position - at).sqrMagnitude;
-                    if (d < best)
-                    {
-                        best = d;
-                        nearest = item;
-                    }
+                    items.Add(drop != null ? drop.GetComponent<Item>() : null);
                 }
+                nearest = Nearest(items, at, item => !item.pickedUp && (word != "powerup" || item.powerup != null));
             }
             if (nearest == null)
             {
@@ -334,22 +346,8 @@ public static partial class GameStandIn
             return "Picking up " + nearest.GetName() + ".";
         }
 
-        MonoBehaviour target = null;
-        float closest = float.MaxValue;
-        foreach (MonoBehaviour behaviour in Object.FindObjectsOfType<MonoBehaviour>())
-        {
-            Interactable interactable = behaviour as Interactable;
-            if (interactable == null || !behaviour.isActiveAndEnabled || !Matches(behaviour, interactable, word))
-            {
-                continue;
-            }
-            float d = (behaviour.transform.position - at).sqrMagnitude;
-            if (d < closest)
-            {
-                closest = d;
-                target = behaviour;
-            }
-        }
+        MonoBehaviour target = Nearest(Object.FindObjectsOfType<MonoBehaviour>(), at,
+            behaviour => behaviour is Interactable && behaviour.isActiveAndEnabled && Matches(behaviour, (Interactable)behaviour, word));
         if (target == null)
         {
             return "No " + kind + " around.";
@@ -400,7 +398,8 @@ public static partial class GameStandIn
     public static string AttackNearestMob()
     {
         PlayerMovement me = Me;
-        Mob mob = NearestMob(me != null ? me.transform.position : Vector3.zero, float.MaxValue);
+        Mob mob = MobManager.Instance == null ? null : Nearest(MobManager.Instance.mobs.Values, me != null ? me.transform.position : Vector3.zero,
+            candidate => candidate.hitable != null && candidate.hitable.hp > 0);
         if (me == null || mob == null)
         {
             return me == null ? "Not in a match." : "No creature around.";
@@ -410,30 +409,6 @@ public static partial class GameStandIn
         StandNear(mob.transform.position, Mathf.Max(1f, reach));
         StandIn.PressMouse(0);
         return "Attacking " + MobName(mob) + " (" + mob.hitable.hp + "/" + mob.hitable.maxHp + ").";
-    }
-
-    public static Mob NearestMob(Vector3 from, float radius)
-    {
-        Mob nearest = null;
-        float best = radius * radius;
-        if (MobManager.Instance == null)
-        {
-            return null;
-        }
-        foreach (Mob mob in MobManager.Instance.mobs.Values)
-        {
-            if (mob == null || mob.hitable == null || mob.hitable.hp <= 0)
-            {
-                continue;
-            }
-            float d = (mob.transform.position - from).sqrMagnitude;
-            if (d < best)
-            {
-                best = d;
-                nearest = mob;
-            }
-        }
-        return nearest;
     }
 
     /// <summary>Selects a hotbar slot (0-based) with its number key, in the coming frame.</summary>
