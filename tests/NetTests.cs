@@ -213,6 +213,65 @@ namespace MuckAscendant.Tests
             }
         }
 
+        [Fact]
+        public void Issue6_TheJoinersBossBarFollowsTheSovereignUntilItFalls()
+        {
+            var joiner = pair.Ensure(game);
+            string[] calm = { "AWAKENING", "PHASE 1", "IMMUNE - GET AWAY!" };
+            bool tools = ModConfig.DebugToolsEnabled.Value;
+            ModConfig.DebugToolsEnabled.Value = true;
+            try
+            {
+                Panel("God mode: off");
+                Panel("Void Sovereign");
+                JoinerScreen(joiner, s => s.Contains("VOID SOVEREIGN") && (s.Contains("AWAKENING") || s.Contains("PHASE 1")));
+
+                Assert.True(GameFixture.RealTime(() => RaidBoss.State == RaidState.PhaseOne, 8f), "the host's Sovereign never reached phase 1");
+                Panel("Boss -25%");
+                Panel("Boss -25%");
+                Assert.True(GameFixture.RealTime(() => RaidBoss.State == RaidState.Enraged, 10f), "the host's Sovereign never enraged");
+                // The "Enraged" banner says ENRAGED too: the bar shows no earlier phase any more.
+                JoinerScreen(joiner, s => s.Contains("ENRAGED") && !s.Intersect(calm).Any());
+
+                Assert.Contains("slain", Panel("Kill boss"));
+                JoinerScreen(joiner, s => s.Contains("VOID SOVEREIGN SLAIN") && !s.Contains("VOID SOVEREIGN") && !s.Contains("ENRAGED"));
+            }
+            finally
+            {
+                GameFixture.RealTime(() => RaidBoss.Current == null || Panel("Kill boss").Contains("slain"), 10f);
+                Panel("God mode: ON");
+                ModConfig.DebugToolsEnabled.Value = tools;
+            }
+        }
+
+        /// <summary>Clicks a test panel button on the host, opening the panel for it and closing it after.</summary>
+        string Panel(string button)
+        {
+            game.Run("key F8");
+            string said = game.Run("click " + button);
+            game.Run("key F8");
+            return said;
+        }
+
+        /// <summary>The joiner's screen lines, read again every half second until they pass the check.</summary>
+        static List<string> JoinerScreen(Joiner joiner, Func<List<string>, bool> ok, float seconds = 10f)
+        {
+            List<string> screen = null;
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (clock.Elapsed.TotalSeconds < seconds && joiner.Running)
+            {
+                int at = joiner.Mark;
+                joiner.Run("screen", null);
+                // Commands run in order, so the screen is all printed once this answer comes.
+                joiner.Run("done", "Unknown command 'done'");
+                screen = joiner.Since(at);
+                if (ok(screen)) return screen;
+                GameFixture.RealTime(() => false, 0.5f);
+            }
+            Assert.Fail("the joiner's screen never showed it:\n" + string.Join("\n", screen ?? new List<string>()));
+            return null;
+        }
+
         // ---- the host's receive paths, fed real packets as the network would hand them over ----
 
         static void ToHost(int seat, NetOp? op, Action<Packet> write) => Deliver(ModNet.ToServerPacket, op, write, p => Server.PacketHandlers[ModNet.ToServerPacket](seat, p));
