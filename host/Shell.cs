@@ -34,7 +34,7 @@ namespace MuckAscendant.Host
             "type <text>            type into the focused text field",
             "chat <line>            send a chat line or /command",
             "use <kind>             use the nearest chest, shrine, wheel, part, station, item, powerup ...",
-            "attack                 attack the nearest mob",
+            "attack                 attack the nearest mob (a held bow aims at it, a flyer too, within its range)",
             "hit <name>             swing the held tool at the nearest tree, rock or ore of that name",
             "slot <1-7>             select a hotbar slot",
             "craft <station> <item> craft at a station (Workbench, Anvil, Fletching Table, Furnace, hand ...)",

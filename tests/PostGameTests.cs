@@ -88,6 +88,7 @@ namespace MuckAscendant.Tests
             game.Run("pause");
             Assert.False(ChoiceWindow.Instance.IsOpen);
             Assert.Equal(VoyagePhase.Ashore, EndlessMode.Phase);
+            game.Run("click Resume");
 
             AtWheel();
             game.Run("click Choose [1]");
@@ -239,11 +240,19 @@ namespace MuckAscendant.Tests
             return game.Run("screen");
         }
 
-        /// <summary>Waits for Bob at sea, slays him and waits for the host's decision window.</summary>
+        /// <summary>Waits for Bob at sea, shoots him down with a bow as a player does and waits for the host's decision window.</summary>
         string KillBobAtSea()
         {
             for (int i = 0; i < 20 && Dragon.Instance == null; i++) game.Run("wait 1");
-            Assert.Contains("Bob slain.", game.Run("chat /ascendant_debug kill"));
+            game.Run("give Wood Bow");
+            game.Run("slot 1");
+            // A short fight: what is tested is that the bow reaches and aims at him high above the deck.
+            Dragon.Instance.transform.root.GetComponent<Mob>().hitable.hp = 40;
+            string fight = "";
+            for (int i = 0; i < 40 && Dragon.Instance != null; i++) fight += game.Run("attack") + "\n";
+            Assert.Contains("flies out of the bow's range", fight); // he comes from afar: no walking off the deck after him
+            Assert.Contains("Attacking Bob", fight);
+            Assert.Contains("Bob has fallen!", fight);
             Assert.Equal(VoyagePhase.Deciding, EndlessMode.Phase);
             game.Run("wait " + (ModConfig.DecisionDelaySeconds.Value + 1));
             Assert.True(ChoiceWindow.Instance.IsOpen, "no decision window");

@@ -30,7 +30,10 @@ public partial class HitBox : MonoBehaviour
         float range = held != null ? Mathf.Max(1.5f, held.attackRange) : 1.5f;
         Transform view = movement.playerCam != null ? movement.playerCam : movement.transform;
         Vector3 forward = view.forward;
-        forward.y = 0f;
+        if (held == null || held.type != InventoryItem.ItemType.Bow)
+        {
+            forward.y = 0f; // a swing stays level; an arrow flies where the player aims
+        }
         forward = forward.sqrMagnitude > 0.0001f ? forward.normalized : Vector3.forward;
         Vector3 center = movement.transform.position + Vector3.up * 1.2f + forward * (range * 0.5f + 0.5f);
 

@@ -297,18 +297,20 @@ public static partial class GameStandIn
         }
     }
 
-    public static void Face(Vector3 target)
+    /// <summary>Turns the player towards a point: level, or aimed at its height from the chest (as a bow is).</summary>
+    public static void Face(Vector3 target, bool aimHeight = false)
     {
         PlayerMovement me = Me;
         if (me == null || PlayerInput.Instance == null)
         {
             return;
         }
-        Vector3 look = target - me.transform.position;
+        Vector3 look = target - me.transform.position - Vector3.up * 1.2f;
+        float rise = look.y;
         look.y = 0f;
         if (look.sqrMagnitude > 0.0001f)
         {
-            PlayerInput.Instance.Look(Quaternion.LookRotation(look).eulerAngles.y, 0f);
+            PlayerInput.Instance.Look(Quaternion.LookRotation(look).eulerAngles.y, aimHeight ? -Mathf.Atan2(rise, look.magnitude) * Mathf.Rad2Deg : 0f);
         }
     }
 
@@ -394,7 +396,10 @@ public static partial class GameStandIn
         }
     }
 
-    /// <summary>Walks up to the nearest living creature, faces it and swings (the left button, in the coming frame).</summary>
+    /// <summary>
+    /// Walks up to the nearest living creature, faces it and swings (the left button, in the coming frame); with a bow,
+    /// aims at its body, height included, and walks only when it is out of range (never after a flyer).
+    /// </summary>
     public static string AttackNearestMob()
     {
         PlayerMovement me = Me;
@@ -406,7 +411,19 @@ public static partial class GameStandIn
         }
         InventoryItem held = Hotbar.Instance != null ? Hotbar.Instance.currentItem : null;
         float reach = Mathf.Min(held != null ? held.attackRange : 1.5f, 2.5f);
-        StandNear(mob.transform.position, Mathf.Max(1f, reach));
+        bool bow = held != null && held.type == InventoryItem.ItemType.Bow;
+        Collider body = mob.GetComponentInChildren<Collider>();
+        Vector3 aim = body != null ? body.bounds.center : mob.transform.position;
+        float away = Vector3.Distance(me.transform.position + Vector3.up * 1.2f, aim);
+        if (bow && mob.flying && away > held.attackRange)
+        {
+            return MobName(mob) + " flies out of the bow's range (" + Mathf.RoundToInt(away) + " m).";
+        }
+        if (!bow || away > held.attackRange)
+        {
+            StandNear(mob.transform.position, bow ? held.attackRange * 0.5f : Mathf.Max(1f, reach));
+        }
+        Face(aim, bow);
         StandIn.PressMouse(0);
         return "Attacking " + MobName(mob) + " (" + mob.hitable.hp + "/" + mob.hitable.maxHp + ").";
     }
