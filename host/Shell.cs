@@ -48,9 +48,10 @@ namespace MuckAscendant.Host
             "powerup <name>         pick up a powerup (stand-in convenience)",
             "spawn <creature>       a creature (Cow, Goblin ...) in front of the player (host; stand-in convenience)",
             "screen                 the texts on screen",
-            "inv                    the inventory",
-            "mobs [radius]          nearby mobs with hp",
-            "status                 day, health, position, other players",
+            "inv                    the inventory, the armour cells with their backgrounds",
+            "mobs [radius]          nearby mobs with hp (and size, when scaled)",
+            "status                 day, health, cursor and pause, position, other players",
+            "objects [text]         the live scene objects whose name holds the text (effects, hazards ...), counted",
             "world                  what the island holds: objects by name, the island hash, the ship",
             "log [n]                the last n log lines",
         };
@@ -247,6 +248,12 @@ namespace MuckAscendant.Host
                     break;
                 case "status":
                     output.AddRange(GameStandIn.StatusView());
+                    break;
+                case "objects":
+                    var names = UnityEngine.Object.FindObjectsOfType<GameObject>().Select(o => o.name)
+                        .Where(n => n.IndexOf(rest, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
+                    output.Add(names.Count + " active object(s)" + (rest.Length > 0 ? " named like '" + rest + "'" : "") + ":");
+                    output.AddRange(names.GroupBy(n => n).OrderBy(g => g.Key).Select(g => "  " + g.Key + " x" + g.Count()));
                     break;
                 case "world":
                     output.Add(WorldStandIn.GenerationSummary());

@@ -40,6 +40,7 @@ namespace MuckAscendant.Tests
                 // Day 0 with one player: the mini-boss health curve gives 3.75.
                 Assert.Equal(Mathf.RoundToInt(plainHp * frost.Health * 3.75f * ModConfig.MiniBossHpMultiplier.Value), elite.Hitable.maxHp);
                 Assert.Equal(plainScale * ModConfig.MiniBossScale.Value * frost.Scale, elite.transform.localScale.x, 2);
+                Assert.Matches(@"Frost Warden #\d+ .* size 1\.\d", game.Run("mobs"));
                 Assert.Equal(Mathf.RoundToInt(plainDamage * ModConfig.MiniBossDamageMultiplier.Value), elite.GetComponent<HitboxDamage>().baseDamage);
                 Assert.Contains("FROST WARDEN", Screen());
 

@@ -346,15 +346,11 @@ namespace MuckAscendant.Tests
         public void J39_AFilledArmourSlotShowsAPlainBackgroundAndAnEmptiedOneItsSilhouette()
         {
             Fresh();
-            InventoryCell helmet = InventoryUI.Instance.armorCells[0];
-            Texture silhouette = helmet.GetComponent<RawImage>().texture;
-            Texture plain = InventoryUI.Instance.cells[0].GetComponent<RawImage>().texture;
-            Assert.NotSame(plain, silhouette);
-
+            Assert.Contains("helmet: - (background HelmetSlot)", game.Run("inv"));
             Wear("Phasium Helmet");
-            Assert.Same(plain, helmet.GetComponent<RawImage>().texture);
-            helmet.RemoveItem();
-            Assert.Same(silhouette, helmet.GetComponent<RawImage>().texture);
+            Assert.Contains("helmet: Phasium Helmet (background InventorySlot)", game.Run("inv"));
+            InventoryUI.Instance.armorCells[0].RemoveItem();
+            Assert.Contains("helmet: - (background HelmetSlot)", game.Run("inv"));
         }
 
         /// <summary>A new match of the test's own (left again in Dispose).</summary>

@@ -123,9 +123,10 @@ namespace MuckAscendant.Tests
             joiner.Run("give Astral Cleaver", "Got Astral Cleaver");
             joiner.Run("slot 1", null);
             joiner.Poll("inv", "Held (slot 1): Astral Cleaver");
-            int shown = Projectiles();
+            Assert.StartsWith("0 active object(s)", game.Run("objects Projectile Wave"));
             joiner.Run("rightclick", null);
-            Assert.True(GameFixture.RealTime(() => Projectiles() > shown, 15f), "the joiner's Astral Cleaver wave was not shown on the host");
+            Assert.True(GameFixture.RealTime(() => game.Run("objects Projectile Wave").Contains("  Projectile Wave x1"), 15f),
+                "the joiner's Astral Cleaver wave was not shown on the host");
         }
 
         [Fact]

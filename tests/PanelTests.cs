@@ -24,12 +24,11 @@ namespace MuckAscendant.Tests
             game.InMatch();
             game.Run("key F8");
             Assert.Contains("[Apply Code]", game.Run("screen"));
-            Assert.True(Cursor.visible && Cursor.lockState == CursorLockMode.None, "the panel did not free the cursor");
-            Assert.Equal(1f, Time.timeScale);
+            Assert.Contains("Cursor free and visible, time scale 1", game.Run("status"));
             game.Run("key Tab");
             Assert.False(OtherInput.Instance.IsAnyMenuOpen(), "the inventory opened behind the panel");
             game.Run("key F8");
-            Assert.True(!Cursor.visible && Cursor.lockState == CursorLockMode.Locked, "the cursor was not handed back");
+            Assert.Contains("Cursor locked and hidden, time scale 1", game.Run("status"));
             game.Run("key Tab");
             Assert.True(OtherInput.Instance.IsAnyMenuOpen(), "the inventory key does nothing here");
             game.Run("key Tab");
@@ -42,10 +41,10 @@ namespace MuckAscendant.Tests
                 game.Run("host 42");
                 game.Run("give Void Heart");
                 game.Run("rightclick");
-                Assert.Equal(0f, Time.timeScale);
+                Assert.Contains("Cursor free and visible, game paused", game.Run("status"));
                 game.Run("wait 0.5");
                 game.Run("key Alpha1");
-                Assert.Equal(1f, Time.timeScale);
+                Assert.Contains("Cursor locked and hidden, time scale 1", game.Run("status"));
             }
             finally
             {

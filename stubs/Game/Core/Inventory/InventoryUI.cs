@@ -203,10 +203,9 @@ public partial class InventoryUI : MonoBehaviour
         string[] slots = { "helmet", "chest", "legs", "boots" };
         for (int i = 0; i < armorCells.Length; i++)
         {
-            if (armorCells[i].currentItem != null)
-            {
-                lines.Add((i < slots.Length ? slots[i] : "armor " + i) + ": " + armorCells[i]);
-            }
+            UnityEngine.UI.RawImage back = armorCells[i].GetComponent<UnityEngine.UI.RawImage>();
+            lines.Add((i < slots.Length ? slots[i] : "armor " + i) + ": " + armorCells[i]
+                + " (background " + (back != null && back.texture != null ? back.texture.name : "none") + ")");
         }
         return lines;
     }

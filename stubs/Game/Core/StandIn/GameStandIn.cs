@@ -596,8 +596,10 @@ public static partial class GameStandIn
             float distance = Vector3.Distance(mob.transform.position, at);
             if (distance <= radius)
             {
+                float size = mob.transform.localScale.x;
                 found.Add(new KeyValuePair<float, string>(distance, MobName(mob) + " #" + pair.Key + "  hp " + mob.hitable.hp + "/" + mob.hitable.maxHp
-                    + "  " + distance.ToString("0.0", CultureInfo.InvariantCulture) + " m"));
+                    + "  " + distance.ToString("0.0", CultureInfo.InvariantCulture) + " m"
+                    + (Mathf.Abs(size - 1f) > 0.001f ? "  size " + size.ToString("0.##", CultureInfo.InvariantCulture) : "")));
             }
         }
         found.Sort((a, b) => a.Key.CompareTo(b.Key));
@@ -648,6 +650,8 @@ public static partial class GameStandIn
         lines.Add("HP " + Mathf.CeilToInt(status.hp) + "/" + status.maxHp + "  shield " + Mathf.CeilToInt(status.shield) + "/" + status.maxShield
             + "  stamina " + Mathf.RoundToInt(status.stamina) + "  hunger " + Mathf.RoundToInt(status.hunger) + "  armor " + Mathf.RoundToInt(status.Armor)
             + (status.IsPlayerDead() ? "  DEAD" : ""));
+        lines.Add("Cursor " + (Cursor.lockState == CursorLockMode.Locked ? "locked" : "free") + (Cursor.visible ? " and visible" : " and hidden")
+            + (Time.timeScale == 0f ? ", game paused" : ", time scale " + Time.timeScale.ToString("0.##", CultureInfo.InvariantCulture)));
         if (Me != null)
         {
             lines.Add("Position " + Where(Me.transform.position));

@@ -40,12 +40,21 @@ public partial class OtherInput : MonoBehaviour
         Instance = this;
     }
 
+    /// <summary>Play holds the cursor; leaving the match hands it back to the menus.</summary>
+    private void Start()
+    {
+        Cursor.lockState = CursorLockMode.Locked;
+        Cursor.visible = false;
+    }
+
     private void OnDestroy()
     {
         if (Instance == this)
         {
             Instance = null;
             lockCamera = false;
+            Cursor.lockState = CursorLockMode.None;
+            Cursor.visible = true;
         }
     }
 
