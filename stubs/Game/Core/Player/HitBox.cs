@@ -10,6 +10,9 @@ public partial class HitBox : MonoBehaviour
     /// <summary>Layers a swing can hit: objects (10) and enemies (13).</summary>
     public int hitMask = (1 << 10) | (1 << 13);
 
+    /// <summary>Height above the feet that a swing starts from and a bow is aimed from.</summary>
+    public const float ChestHeight = 1.2f;
+
     private readonly Collider[] found = new Collider[64];
 
     private void Awake()
@@ -35,7 +38,7 @@ public partial class HitBox : MonoBehaviour
             forward.y = 0f; // a swing stays level; an arrow flies where the player aims
         }
         forward = forward.sqrMagnitude > 0.0001f ? forward.normalized : Vector3.forward;
-        Vector3 center = movement.transform.position + Vector3.up * 1.2f + forward * (range * 0.5f + 0.5f);
+        Vector3 center = movement.transform.position + Vector3.up * ChestHeight + forward * (range * 0.5f + 0.5f);
 
         int count = Physics.OverlapSphereNonAlloc(center, range * 0.5f + 1.5f, found, hitMask, QueryTriggerInteraction.Ignore);
         HashSet<Hitable> struck = new HashSet<Hitable>();

@@ -305,7 +305,7 @@ public static partial class GameStandIn
         {
             return;
         }
-        Vector3 look = target - me.transform.position - Vector3.up * 1.2f;
+        Vector3 look = target - me.transform.position - Vector3.up * HitBox.ChestHeight;
         float rise = look.y;
         look.y = 0f;
         if (look.sqrMagnitude > 0.0001f)
@@ -414,7 +414,7 @@ public static partial class GameStandIn
         bool bow = held != null && held.type == InventoryItem.ItemType.Bow;
         Collider body = mob.GetComponentInChildren<Collider>();
         Vector3 aim = body != null ? body.bounds.center : mob.transform.position;
-        float away = Vector3.Distance(me.transform.position + Vector3.up * 1.2f, aim);
+        float away = Vector3.Distance(me.transform.position + Vector3.up * HitBox.ChestHeight, aim);
         if (bow && mob.flying && away > held.attackRange)
         {
             return MobName(mob) + " flies out of the bow's range (" + Mathf.RoundToInt(away) + " m).";

@@ -43,8 +43,14 @@ public partial class OtherInput : MonoBehaviour
     /// <summary>Play holds the cursor; leaving the match hands it back to the menus.</summary>
     private void Start()
     {
-        Cursor.lockState = CursorLockMode.Locked;
-        Cursor.visible = false;
+        HoldCursor(true);
+    }
+
+    /// <summary>Play locks and hides the cursor; a menu frees and shows it.</summary>
+    private static void HoldCursor(bool held)
+    {
+        Cursor.lockState = held ? CursorLockMode.Locked : CursorLockMode.None;
+        Cursor.visible = !held;
     }
 
     private void OnDestroy()
@@ -53,8 +59,7 @@ public partial class OtherInput : MonoBehaviour
         {
             Instance = null;
             lockCamera = false;
-            Cursor.lockState = CursorLockMode.None;
-            Cursor.visible = true;
+            HoldCursor(false);
         }
     }
 
@@ -113,8 +118,7 @@ public partial class OtherInput : MonoBehaviour
             pauseUi.SetActive(true);
         }
         lockCamera = true;
-        Cursor.lockState = CursorLockMode.None;
-        Cursor.visible = true;
+        HoldCursor(false);
         if (GameManager.gameSettings != null && GameManager.gameSettings.multiplayer == GameSettings.Multiplayer.SinglePlayer)
         {
             Time.timeScale = 0f;
@@ -132,8 +136,7 @@ public partial class OtherInput : MonoBehaviour
         lockCamera = IsAnyMenuOpen();
         if (!lockCamera)
         {
-            Cursor.lockState = CursorLockMode.Locked;
-            Cursor.visible = false;
+            HoldCursor(true);
         }
     }
 
@@ -147,8 +150,7 @@ public partial class OtherInput : MonoBehaviour
             InventoryUI.Instance.inventoryParent.SetActive(true);
         }
         lockCamera = true;
-        Cursor.lockState = CursorLockMode.None;
-        Cursor.visible = true;
+        HoldCursor(false);
     }
 
     public void CloseMenus()
@@ -162,8 +164,7 @@ public partial class OtherInput : MonoBehaviour
         lockCamera = paused;
         if (!paused)
         {
-            Cursor.lockState = CursorLockMode.Locked;
-            Cursor.visible = false;
+            HoldCursor(true);
         }
     }
 
