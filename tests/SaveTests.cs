@@ -196,13 +196,18 @@ namespace MuckAscendant.Tests
                 first.Run("click Resume", "Clicked");
                 // The host's save asks the joiner for its state; leaving hands it over once more.
                 slot = SaveFromPause("Save Game");
-                Assert.Contains("\"muck:wood\"", JoinerRecord(slot));
+                string saved = JoinerRecord(slot);
+                Assert.Contains("\"muck:wood\"", saved);
                 game.Run("click Resume");
                 first.Run("give Rock 4", "Got Rock x4");
                 first.Run("leave", null);
                 Assert.True(GameFixture.RealTime(() => !Shell.Networked, 15f), "the joiner did not leave");
                 Assert.Equal(slot, SaveFromPause("Save & Quit to Menu"));
-                Assert.Contains("\"muck:rock\"", JoinerRecord(slot));
+                // The snapshot handed over on leaving keeps the stats, owed choices and last-seen time of the save before.
+                string left = JoinerRecord(slot);
+                Assert.Contains("\"muck:rock\"", left);
+                foreach (string key in new[] { "stats", "owed", "lastSeenUtc" })
+                    Assert.Equal(Field(saved, key), Field(left, key));
             }
 
             // The same player on a machine without its own progress file joins the lobby of the loaded save.
@@ -443,6 +448,8 @@ namespace MuckAscendant.Tests
             var players = SaveStore.Read(slot, out _).Arr("players").Items.Cast<JsonObject>();
             return Json.Write(players.Single(p => p.Str("name", null) == "Joiner"), false);
         }
+
+        static string Field(string record, string key) => Json.Write(Json.ParseObject(record).Get(key) ?? JsonValue.Null, false);
 
         string Oaks() => Regex.Match(game.Run("world"), @"Oak Tree: \d+").Value;
 

@@ -152,16 +152,19 @@ namespace MuckAscendant.Items
             }
 
             // Ids need not be dense, so the count is only a starting guess. With keys {0, 2, 3}
-            // the count 3 is taken, 4 is free, and the item gets 4.
-            int id = manager.allItems.Count;
-            while (manager.allItems.ContainsKey(id))
+            // the count 3 is taken, 4 is free, and the item gets 4. An instance this manager
+            // already lists keeps its id and slot.
+            InventoryItem listed;
+            bool known = manager.allItems.TryGetValue(item.id, out listed) && listed == item;
+            int id = known ? item.id : manager.allItems.Count;
+            while (!known && manager.allItems.ContainsKey(id))
             {
                 id++;
             }
 
             item.id = id;
 
-            manager.allItems.Add(id, item);
+            if (!known) manager.allItems.Add(id, item);
 
             // Registering the same instance again keeps its first save key and only updates the
             // tab anchor.

@@ -161,9 +161,10 @@ namespace MuckAscendant.Systems
                     Combat.Deal(mob, kind == ProjectileKind.Wave ? WaveDamage : AstralContent.Scepter.attackDamage);
                 }
                 // The bolt is removed after its third mob. Destroying it directly skips Finish, so
-                // no second impact plays.
+                // no second impact plays; disabling stops further steps before the destroy.
                 if (kind == ProjectileKind.VoidBolt && struck.Count >= BoltPierce)
                 {
+                    enabled = false;
                     Destroy(gameObject);
                     return;
                 }

@@ -737,6 +737,10 @@ namespace MuckAscendant.Systems.Save
             // them, so they are carried over from the host's copy.
             JsonArray kept = entry.Record.Arr("quarantine");
             if (kept != null) record.Set("quarantine", kept);
+            // The stats, owed choices and last-seen time are the host's to record, so its copy
+            // is kept until the next save renews them.
+            foreach (string key in new[] { "stats", "owed", "lastSeenUtc" })
+                if (entry.Record.Has(key)) record.Set(key, entry.Record.Get(key));
 
             record.Set("steamId", SteamIdOf(entry.Player));
             record.Set("name", Sanitize(entry.Player.username, "Player"));
