@@ -380,15 +380,15 @@ namespace MuckAscendant.Bosses
                 return;
             }
 
-            var boss = FindTemplate(def);
-            if (boss == null)
+            var template = FindTemplate(def);
+            if (template == null)
             {
                 Log.Error("The shrine for " + def.Name + " could not be built (no boss shrine to copy).");
                 return;
             }
 
             // A copy of the template's whole shrine, from its root.
-            var shrine = boss.transform.root.gameObject;
+            var shrine = template.transform.root.gameObject;
             // The yaw turns around world up, on top of the template's own rotation.
             var instance = UnityEngine.Object.Instantiate(shrine, position,
                 Quaternion.Euler(0f, yaw, 0f) * shrine.transform.rotation);

@@ -77,13 +77,13 @@ namespace MuckAscendant.Bosses {
         private static readonly ArchetypeDef[] all = new[] {
             new ArchetypeDef { Kind = ArchetypeKind.InfernoLord, Name = "Inferno Lord", Warning = "Keep moving - the ground itself will burn", MobName = "Gronk",
                 Tint = new Color(1f, 0.42f, 0.04f), ChatColor = "#ff7a1a", Emission = 0.5f,
-                Gem = () => BossGems.All[2].Item, Charm = () => CharmRegistry.PhoenixEmber, CharmChance = 0.15f,
+                Gem = () => BossGems.All[BossGems.Orange].Item, Charm = () => CharmRegistry.PhoenixEmber, CharmChance = 0.15f,
                 Drops = new[] {
                     new EliteDrop("Voidium Shard", 3, 6), new EliteDrop("Coal", 10, 20),
                     new EliteDrop("Obamium bar", 2, 5, 0.7f), new EliteDrop("Coin", 30, 60) } },
             new ArchetypeDef { Kind = ArchetypeKind.FrostWarden, Name = "Frost Warden", Warning = "Its ice armor shrugs off steel - use magic", MobName = "Chief",
                 Tint = new Color(0.25f, 0.6f, 1f), ChatColor = "#5aa9ff", PhysicalResist = 0.5f, Health = 0.8f,
-                Gem = () => BossGems.All[1].Item, Charm = () => CharmRegistry.StarlightPrism, CharmChance = 0.15f,
+                Gem = () => BossGems.All[BossGems.Blue].Item, Charm = () => CharmRegistry.StarlightPrism, CharmChance = 0.15f,
                 Drops = new[] {
                     new EliteDrop("Voidium Shard", 3, 6), new EliteDrop("Mithril bar", 6, 12),
                     new EliteDrop("Adamantite bar", 3, 7, 0.7f), new EliteDrop("Coin", 30, 60) } },
@@ -95,7 +95,7 @@ namespace MuckAscendant.Bosses {
                     new EliteDrop("Coin", 60, 120) } },
             new ArchetypeDef { Kind = ArchetypeKind.AncientColossus, Name = "Ancient Colossus", Warning = "When it raises its arms, jump", MobName = "Big Chunk",
                 Tint = new Color(0.80f, 0.10f, 0.08f), ChatColor = "#ff4a3d", PhysicalResist = 0.2f, Health = 1.15f, Scale = 1.1f,
-                Gem = () => BossGems.All[0].Item, CharmChance = 0.15f,
+                Gem = () => BossGems.All[BossGems.Red].Item, CharmChance = 0.15f,
                 Drops = new[] {
                     new EliteDrop("Voidium Shard", 3, 6), new EliteDrop("Chunkium bar", 3, 6),
                     new EliteDrop("Obamium bar", 1, 3, 0.5f), new EliteDrop("Coin", 30, 60) } },

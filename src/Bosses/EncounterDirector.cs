@@ -35,8 +35,8 @@ namespace MuckAscendant.Bosses
         private JsonObject CaptureSave()
         {
             return new JsonObject()
-                .Set("lastDay", (double)lastDay)
-                .Set("lastNight", (double)lastNight)
+                .Set("lastDay", lastDay)
+                .Set("lastNight", lastNight)
                 .Set("shrinesDone", shrinesDone);
         }
 

@@ -252,7 +252,7 @@ namespace MuckAscendant.Bosses
         {
             // Numbers are stored as doubles. A live fight cannot be restored, so Active is saved
             // as a pending omen.
-            return new JsonObject().Set("nextDay", (double)nextDay).Set("lastDay", (double)lastDay).Set("duskPending", duskPending || Active);
+            return new JsonObject().Set("nextDay", nextDay).Set("lastDay", lastDay).Set("duskPending", duskPending || Active);
         }
 
         public static void RestoreSave(JsonObject data)

@@ -183,8 +183,7 @@ namespace MuckAscendant.Bosses
                     for (int i = 0; i < (enraged ? 4 : 3); i++)
                     {
                         Vector3 origin = Chest;
-                        Vector3 toward = target.transform.position + Vector3.up * 0.5f - origin;
-                        Vector3 aim = toward.normalized;
+                        Vector3 aim = (target.transform.position + Vector3.up * 0.5f - origin).normalized;
                         // Seven shots 5 degrees apart, a fan of ±15 degrees, at speed 44.
                         for (int j = -3; j <= 3; j++)
                             Hazards.Shot(HazardKind.VoidShot, origin, Quaternion.Euler(0f, j * 5f, 0f) * aim * 44f, 2.8f, Damage(12f));
