@@ -17,7 +17,7 @@ namespace MuckAscendant.Core
     /// this plugin while a plugin with LegacyGuid's id is installed.
     /// </summary>
     [BepInPlugin(Guid, Name, Version)]
-    [BepInIncompatibility("com.pelririo.muckkatana")]
+    [BepInIncompatibility(LegacyGuid)]
     public class AscendantPlugin : BaseUnityPlugin
     {
         public const string Guid = "com.belvoza.muckascendant";

@@ -11,12 +11,12 @@ namespace MuckAscendant.Core
         public static readonly int GroundMask = 1 << 9;
         public static readonly int ObjectLayer = 10;
         public static readonly int EnemyLayer = 13;
-        public static readonly int EnemyMask = 1 << 13;
+        public static readonly int EnemyMask = 1 << EnemyLayer;
         /// <summary>
         /// SolidMask covers layer 9 and ObjectLayer, and EnemyMask is the mask form of EnemyLayer.
         /// Keep the masks in step when a layer number changes.
         /// </summary>
-        public static readonly int SolidMask = (1 << 9) | (1 << 10);
+        public static readonly int SolidMask = (1 << 9) | (1 << ObjectLayer);
 
         private const float FallbackWaterLevel = 9.3f;       // world.water when unavailable
         private const float TerrainCeiling = 400f;

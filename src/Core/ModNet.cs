@@ -329,9 +329,9 @@ namespace MuckAscendant.Core
             Request(NetOp.Hello, delegate (Packet packet)
             {
                 packet.Write(Protocol);
-                // Must match the version literal that ReceiveHello compares against, or every peer
-                // is warned about.
-                packet.Write("4.1.1");
+                // ReceiveHello compares this with its own Version and warns about every peer whose
+                // version differs.
+                packet.Write(AscendantPlugin.Version);
             });
         }
 
@@ -350,9 +350,9 @@ namespace MuckAscendant.Core
             {
                 string who = player != null ? player.username : "Player " + sender;
                 Log.Info(who + " joined with Muck Ascendant " + version + " (protocol " + protocol + ").");
-                if (version != "4.1.1")
+                if (version != AscendantPlugin.Version)
                 {
-                    Log.Warn(who + " uses Muck Ascendant " + version + ", the host 4.1.1. Everyone should use the same version.");
+                    Log.Warn(who + " uses Muck Ascendant " + version + ", the host " + AscendantPlugin.Version + ". Everyone should use the same version.");
                 }
             }
             if (PeerReady != null)
