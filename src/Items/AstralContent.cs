@@ -51,9 +51,9 @@ namespace MuckAscendant.Items
             InventoryItem pickaxe = ItemRegistry.FindVanilla(manager, "Adamantite Pickaxe");
             // Relies on BossGems.All holding at least three entries in this order, since each
             // index goes to a different recipe.
-            InventoryItem scream = BossGems.All[0].Item;
-            InventoryItem seeker = BossGems.All[1].Item;
-            InventoryItem mimic = BossGems.All[2].Item;
+            InventoryItem crimsonCore = BossGems.All[BossGems.Red].Item;
+            InventoryItem frostCrystal = BossGems.All[BossGems.Blue].Item;
+            InventoryItem infernalEssence = BossGems.All[BossGems.Orange].Item;
 
             // Recipes are rebuilt on every call, while the items themselves are created once.
             // PhasiumSet.Bar must already exist when this runs.
@@ -61,8 +61,8 @@ namespace MuckAscendant.Items
                 Need(AstralBar, 2), Need(VoidiumBar, 1), Need(PhasiumSet.Bar, 1));
             foreach (ArmorPieceDef piece in Armor)
                 ItemRegistry.SetRecipe(piece.Item, anvil, 1, Need(AstralAlloy, piece.Cost));
-            ItemRegistry.SetRecipe(Cleaver, anvil, 1, Need(AstralAlloy, 6), Need(scream, 1), Need(darkWood, 20));
-            ItemRegistry.SetRecipe(Scepter, anvil, 1, Need(AstralAlloy, 5), Need(VoidiumBar, 3), Need(seeker, 1), Need(mimic, 1));
+            ItemRegistry.SetRecipe(Cleaver, anvil, 1, Need(AstralAlloy, 6), Need(crimsonCore, 1), Need(darkWood, 20));
+            ItemRegistry.SetRecipe(Scepter, anvil, 1, Need(AstralAlloy, 5), Need(VoidiumBar, 3), Need(frostCrystal, 1), Need(infernalEssence, 1));
             ItemRegistry.SetRecipe(OmniTool, anvil, 1, Need(AstralAlloy, 5), Need(axe, 1), Need(pickaxe, 1));
             ItemRegistry.SetRecipe(VoidSigil, anvil, 1, Need(VoidiumBar, 3), Need(ShadowEssence, 1), Need(PhasiumSet.Bar, 5));
 

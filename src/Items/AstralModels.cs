@@ -117,7 +117,7 @@ namespace MuckAscendant.Items
         {
             var b = new MeshBuilder();
             int steel = b.AddColor(Iron), void_ = b.AddColor(Void, 0.35f), gold = b.AddColor(Gold, 0.1f);
-            int white = b.AddColor(VoidLight, 1f), grey = b.AddColor(Void, 0.9f);
+            int light = b.AddColor(VoidLight, 1f), glow = b.AddColor(Void, 0.9f);
             b.Prism(new Vector3(0f, 0f, -0.9f), new Vector3(0f, 0f, 1.35f), 0.045f, 0.060f, 6, steel, -1);
             b.Prism(new Vector3(0f, 0f, -0.9f), new Vector3(0f, 0f, -1.12f), 0.09f, 0f, 5, gold, -1);
             b.Box(new Vector3(0f, 0f, 0.35f), new Vector3(0.13f, 0.13f, 0.06f), gold);
@@ -137,7 +137,7 @@ namespace MuckAscendant.Items
                 b.Prism(root, barb, 0.060f, 0.065f, 4, void_, steel);
                 b.Prism(barb, tip, 0.065f, 0f, 4, void_, steel);
             }
-            Sphere(b, new Vector3(0f, 0f, 1.78f), 0.2f, white, grey);
+            Sphere(b, new Vector3(0f, 0f, 1.78f), 0.2f, light, glow);
             return b;
         }
 

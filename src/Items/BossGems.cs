@@ -22,7 +22,7 @@ namespace MuckAscendant.Items
 
         public static void Register(ItemManager manager)
         {
-            InventoryItem ruby = ItemRegistry.FindVanilla(manager, new[] { "Ruby" });
+            InventoryItem ruby = ItemRegistry.FindVanilla(manager, "Ruby");
             // With no Ruby to copy, no gems are registered at all.
             if (ruby == null)
             {

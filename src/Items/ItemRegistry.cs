@@ -341,13 +341,13 @@ namespace MuckAscendant.Items
                 }
             }
 
-            static void AddRecipes(CraftingUI __instance)
+            static void AddRecipes(CraftingUI ui)
             {
                 // Any CraftingUI other than the three known stations gets null and receives no
                 // items.
-                string station = StationOf(__instance);
+                string station = StationOf(ui);
 
-                if (__instance.tabs == null || station == null)
+                if (ui.tabs == null || station == null)
                 {
                     return;
                 }
@@ -368,7 +368,7 @@ namespace MuckAscendant.Items
                         continue;
                     }
 
-                    var tab = FindTab(__instance.tabs, entry.TabAnchor);
+                    var tab = FindTab(ui.tabs, entry.TabAnchor);
 
                     // The membership check stops a second Start on the same tabs from listing the
                     // item twice. New items are appended at the end of the tab.

@@ -417,7 +417,7 @@ namespace MuckAscendant.Items
             Length = 3.3f,
             Thickness = 1.5f,
             FallbackModel = FallbackModels.Katana,
-            GemIndex = 1
+            GemIndex = BossGems.Blue
         };
 
         public static readonly LegendaryToolDef Axe = new LegendaryToolDef
@@ -437,7 +437,7 @@ namespace MuckAscendant.Items
             RollZ = 90f,
             Length = 2f,
             FallbackModel = FallbackModels.Axe,
-            GemIndex = 2
+            GemIndex = BossGems.Orange
         };
 
         public static readonly LegendaryToolDef Pickaxe = new LegendaryToolDef
@@ -457,7 +457,7 @@ namespace MuckAscendant.Items
             RollZ = 0f,
             Length = 1.8f,
             FallbackModel = FallbackModels.Pickaxe,
-            GemIndex = 0
+            GemIndex = BossGems.Red
         };
 
         public static readonly LegendaryToolDef[] All = { Katana, Axe, Pickaxe };

@@ -228,10 +228,10 @@ namespace MuckAscendant.Items
                 for (int side = -1; side <= 1; side += 2)
                 {
                     float edge = side * edgeThickness * 0.5f;
-                    float culmination = side * thickness * 0.5f;
+                    float ridge = side * thickness * 0.5f;
                     Vector3 a0 = At(a, edge), b0 = At(b, edge);
-                    Vector3 b1 = At(ib, culmination), a1 = At(ia, culmination);
-                    Vector3 c = At(centroid, culmination);
+                    Vector3 b1 = At(ib, ridge), a1 = At(ia, ridge);
+                    Vector3 c = At(centroid, ridge);
 
                     Quad(a0, b0, b1, a1, edgeColor).Triangle(a1, b1, c, faceColor);
                 }
@@ -332,13 +332,13 @@ namespace MuckAscendant.Items
             var uv = new Vector2[vertices.Count];
             var triangles = new int[vertices.Count];
             // Max(1) avoids dividing by zero for an empty palette.
-            float palette = Mathf.Max(1, this.palette.Count);
+            float paletteSize = Mathf.Max(1, palette.Count);
 
             for (int i = 0; i < uv.Length; i++)
             {
                 // U points at the centre of the colour's texel. With 3 colours, index 1 maps to
                 // 1.5 / 3 = 0.5.
-                uv[i] = new Vector2((colorIndex[i] + 0.5f) / palette, 0.5f);
+                uv[i] = new Vector2((colorIndex[i] + 0.5f) / paletteSize, 0.5f);
                 // Vertices are never shared between triangles, which keeps every face flat-shaded.
                 triangles[i] = i;
             }

@@ -158,8 +158,8 @@ namespace MuckAscendant.Items
             {
                 try
                 {
-                    var a = __instance != null ? __instance.armor : null;
-                    if (a != null && a.Length >= 4 && IsFullSet(Pieces, a[0], a[1], a[2], a[3]))
+                    var worn = __instance != null ? __instance.armor : null;
+                    if (worn != null && worn.Length >= 4 && IsFullSet(Pieces, worn[0], worn[1], worn[2], worn[3]))
                         __instance.totalArmor = BoostedArmor(__instance.totalArmor);
                 }
                 catch (Exception e) { Log.PatchFailed("Player.UpdateArmor (Phasium)", e); }
