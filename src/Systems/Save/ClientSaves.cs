@@ -271,14 +271,14 @@ namespace MuckAscendant.Systems.Save
                 GameManager.players[myId] != null ? GameManager.players[myId].username : null;
 
             JsonObject document = new JsonObject()
-                .Set("format", Format).Set("schema", (double)1)
-                .Set("modVersion", "4.1.1")
+                .Set("format", Format).Set("schema", Schema)
+                .Set("modVersion", AscendantPlugin.Version)
                 .Set("worldCode", code)
                 .Set("savedUtc", DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture))
                 .Set("player", SaveSession.Sanitize(username, "Player"))
-                .Set("day", (double)Session.Day).Set("alive", true);
+                .Set("day", Session.Day).Set("alive", true);
             PlayerState.CaptureVitals(document, status);
-            document.Set("maxHp", (double)status.maxHp).Set("maxShield", (double)status.maxShield);
+            document.Set("maxHp", status.maxHp).Set("maxShield", status.maxShield);
             PlayerState.CaptureInventory(document, inventory);
             PlayerState.CapturePowerups(document);
             AddNames(document, inventory);

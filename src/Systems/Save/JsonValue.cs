@@ -148,7 +148,7 @@ namespace MuckAscendant.Systems.Save
         }
 
         public JsonObject Set(string key, double value) => Set(key, new JsonValue(value));
-        public JsonObject Set(string key, string value) => Set(key, value != null ? (JsonNode)new JsonValue(value) : JsonValue.Null);
+        public JsonObject Set(string key, string value) => Set(key, value != null ? new JsonValue(value) : JsonValue.Null);
         public JsonObject Set(string key, bool value) => Set(key, new JsonValue(value));
 
         public void Remove(string key)

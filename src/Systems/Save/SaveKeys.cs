@@ -22,7 +22,7 @@ namespace MuckAscendant.Systems.Save
         /// <summary>Four decimals: enough for positions and timers, short in the file.</summary>
         public static double Round(float value)
         {
-            return Math.Round((double)value, 4);
+            return Math.Round(value, 4);
         }
 
         public static JsonArray Vector(Vector3 value)

@@ -184,7 +184,7 @@ namespace MuckAscendant.Systems.Save
                 int protocol;
                 // A missing or unparsable protocol counts as no save support; 3 is the lowest that
                 // takes restores.
-                hostSupportsSaves = int.TryParse(SaveLobby.Get("ma.protocol"), NumberStyles.Integer, CultureInfo.InvariantCulture, out protocol) && protocol >= 3;
+                hostSupportsSaves = int.TryParse(SaveLobby.Get("ma.protocol"), NumberStyles.Integer, CultureInfo.InvariantCulture, out protocol) && protocol >= ModNet.SaveProtocol;
 
                 // A client only waits for a restore when the lobby names a save and the host can
                 // send one.
@@ -195,9 +195,9 @@ namespace MuckAscendant.Systems.Save
 
             // Every player makes the same islands the host is running, or the rock, ore,
             // trees and shrines differ.
-            float l, h, r;
+            float bossShrines, battleShrines, lootChests;
             // This runs for host and clients alike, after the match state above is set.
-            if (SaveLobby.TryWorldGen(out l, out h, out r)) WorldGenSettings.Set(l, h, r);
+            if (SaveLobby.TryWorldGen(out bossShrines, out battleShrines, out lootChests)) WorldGenSettings.Set(bossShrines, battleShrines, lootChests);
         }
 
         static void OnEnded()
@@ -309,7 +309,7 @@ namespace MuckAscendant.Systems.Save
         static string SteamIdOf(Player player)
         {
             // A missing or zero Steam id becomes "", which the identity match ignores.
-            ulong id = player == null ? 0UL : (ulong)player.steamId.Value;
+            ulong id = player == null ? 0UL : player.steamId.Value;
             return id == 0UL ? "" : id.ToString(CultureInfo.InvariantCulture);
         }
 
@@ -424,12 +424,12 @@ namespace MuckAscendant.Systems.Save
                 entry.Restored = true;
                 // Only protocol 3 and later understand RestoreState; older players are just marked
                 // restored.
-                if (protocol >= 3) SendRestoreState(client, RestoreFailed);
+                if (protocol >= ModNet.SaveProtocol) SendRestoreState(client, RestoreFailed);
                 return;
             }
 
             // Players too old to take their state get the clean answer instead of a hang.
-            if (protocol < 3)
+            if (protocol < ModNet.SaveProtocol)
             {
                 entry.Restored = true;
                 LocalNotice(entry.Player.username + " uses an older Muck Ascendant; their saved state was not restored.");
@@ -593,7 +593,7 @@ namespace MuckAscendant.Systems.Save
             WorldState.QueueMobHealth(mobHealth);
             string mobHealthText = Json.Write(new JsonObject().Set("list", mobHealth), false);
             foreach (RosterEntry e in roster)
-                if (Connected(e) && e.Client != LocalClient.instance.myId && peerProtocols.TryGetValue(e.Client, out int p) && p >= 3)
+                if (Connected(e) && e.Client != LocalClient.instance.myId && peerProtocols.TryGetValue(e.Client, out int protocol) && protocol >= ModNet.SaveProtocol)
                     SaveTransfer.SendToPlayer(e.Client, TransferKind.MobHealth, mobHealthText);
 
             // Let the restored monsters settle before they can aggro.
@@ -798,7 +798,7 @@ namespace MuckAscendant.Systems.Save
             awaiting.Clear();
             int own = LocalClient.instance.myId;
             foreach (RosterEntry e in roster)
-                if (Connected(e) && e.Client != own && e.Restored && peerProtocols.TryGetValue(e.Client, out int protocol) && protocol >= 3) awaiting.Add(e.Client);
+                if (Connected(e) && e.Client != own && e.Restored && peerProtocols.TryGetValue(e.Client, out int protocol) && protocol >= ModNet.SaveProtocol) awaiting.Add(e.Client);
 
             if (awaiting.Count > 0)
                 ModNet.Broadcast(NetOp.SnapshotRequest, p => p.Write(request));
@@ -866,11 +866,11 @@ namespace MuckAscendant.Systems.Save
 
             string hostName = GameManager.players.ContainsKey(hostClient) && GameManager.players[hostClient] != null ? GameManager.players[hostClient].username : "Host";
 
-            doc.Set("format", "MuckAscendant.Save");
-            doc.Set("schema", 1);
+            doc.Set("format", SaveStore.Format);
+            doc.Set("schema", SaveStore.Schema);
             // The version names the build that wrote this file.
-            doc.Set("modVersion", "4.1.1");
-            doc.Set("protocol", 4);
+            doc.Set("modVersion", AscendantPlugin.Version);
+            doc.Set("protocol", ModNet.Protocol);
             doc.Set("gameVersion", Sanitize(Application.version, ""));
             if (WorldCode.IsValid(WorldCode.Active)) doc.Set("worldCode", WorldCode.Active);
 

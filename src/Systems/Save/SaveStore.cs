@@ -54,14 +54,14 @@ namespace MuckAscendant.Systems.Save
 
         public static string NewSlotId()
         {
-            string Base = "world-" + DateTime.UtcNow.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture);
-            string Id = Base;
+            string baseId = "world-" + DateTime.UtcNow.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture);
+            string id = baseId;
             // A second save within the same second gets "-2", then "-3", and so on. An id whose
             // backup alone still exists counts as taken, so a new slot never inherits an old
             // backup.
-            for (int Suffix = 2; File.Exists(MainPath(Id)) || File.Exists(BackupPath(Id)); Suffix++)
-                Id = Base + "-" + Suffix;
-            return Id;
+            for (int suffix = 2; File.Exists(MainPath(id)) || File.Exists(BackupPath(id)); suffix++)
+                id = baseId + "-" + suffix;
+            return id;
         }
 
         // A slot id is at most 64 letters, digits, dashes and underscores.
@@ -70,41 +70,41 @@ namespace MuckAscendant.Systems.Save
             // Only these characters ever reach MainPath. An id can hold no path separator and no
             // dot, so it cannot name a file outside Folder.
             if (string.IsNullOrEmpty(id) || id.Length > 64) return false;
-            foreach (char C in id)
+            foreach (char c in id)
             {
-                bool Letter = (C >= 'a' && C <= 'z') || (C >= 'A' && C <= 'Z');
-                bool Digit = C >= '0' && C <= '9';
-                if (!Letter && !Digit && C != '-' && C != '_') return false;
+                bool letter = (c >= 'a' && c <= 'z') || (c >= 'A' && c <= 'Z');
+                bool digit = c >= '0' && c <= '9';
+                if (!letter && !digit && c != '-' && c != '_') return false;
             }
             return true;
         }
 
         public static List<SaveSlotInfo> List()
         {
-            List<SaveSlotInfo> Slots = new List<SaveSlotInfo>();
-            if (!Directory.Exists(Folder)) return Slots;
+            List<SaveSlotInfo> slots = new List<SaveSlotInfo>();
+            if (!Directory.Exists(Folder)) return slots;
 
-            HashSet<string> Ids = new HashSet<string>();
+            HashSet<string> ids = new HashSet<string>();
             // A slot is listed when its main file or its backup exists, and the HashSet merges the
             // two. ".json.bak" does not end in ".json", so both branches never match one name; the
             // 4 is the length of ".bak".
-            foreach (string File in Directory.GetFiles(Folder))
+            foreach (string file in Directory.GetFiles(Folder))
             {
-                string Name = Path.GetFileName(File);
-                if (Name.EndsWith(Extension, StringComparison.OrdinalIgnoreCase))
-                    Ids.Add(Name.Substring(0, Name.Length - Extension.Length));
-                else if (Name.EndsWith(Extension + ".bak", StringComparison.OrdinalIgnoreCase))
-                    Ids.Add(Name.Substring(0, Name.Length - Extension.Length - 4));
+                string name = Path.GetFileName(file);
+                if (name.EndsWith(Extension, StringComparison.OrdinalIgnoreCase))
+                    ids.Add(name.Substring(0, name.Length - Extension.Length));
+                else if (name.EndsWith(Extension + ".bak", StringComparison.OrdinalIgnoreCase))
+                    ids.Add(name.Substring(0, name.Length - Extension.Length - 4));
             }
             // Names that are not valid ids are skipped, since Read, Write and Delete reject them
             // anyway.
-            foreach (string Id in Ids)
-                if (ValidId(Id))
-                    Slots.Add(Describe(Id));
+            foreach (string id in ids)
+                if (ValidId(id))
+                    slots.Add(Describe(id));
 
             // Most recently saved first.
-            Slots.Sort(delegate (SaveSlotInfo A, SaveSlotInfo B) { return B.SavedUtc.CompareTo(A.SavedUtc); });
-            return Slots;
+            slots.Sort(delegate (SaveSlotInfo a, SaveSlotInfo b) { return b.SavedUtc.CompareTo(a.SavedUtc); });
+            return slots;
         }
 
         public static int Count() { return List().Count; }
@@ -113,63 +113,63 @@ namespace MuckAscendant.Systems.Save
         {
             // Name starts as the id so that a slot that cannot be read still has something to
             // show.
-            SaveSlotInfo Info = new SaveSlotInfo { Id = id, Name = id, HasBackup = File.Exists(BackupPath(id)) };
+            SaveSlotInfo info = new SaveSlotInfo { Id = id, Name = id, HasBackup = File.Exists(BackupPath(id)) };
 
-            JsonObject Document = null;
-            string Problem = null;
-            if (File.Exists(MainPath(id))) Document = TryRead(MainPath(id), out Problem);
-            else Problem = "The save file is missing";
+            JsonObject document = null;
+            string problem = null;
+            if (File.Exists(MainPath(id))) document = TryRead(MainPath(id), out problem);
+            else problem = "The save file is missing";
 
-            if (Document == null && Info.HasBackup)
+            if (document == null && info.HasBackup)
             {
-                string BackupProblem;
-                JsonObject Backup = TryRead(BackupPath(id), out BackupProblem);
-                if (Backup != null)
+                string backupProblem;
+                JsonObject backup = TryRead(BackupPath(id), out backupProblem);
+                if (backup != null)
                 {
-                    Info.BackupOnly = true;
-                    Document = Backup;
+                    info.BackupOnly = true;
+                    document = backup;
                 }
             }
 
-            if (Document == null)
+            if (document == null)
             {
                 // The main file's reason is kept; the backup's reason is dropped.
-                Info.Problem = Problem ?? "The save file cannot be read";
-                return Info;
+                info.Problem = problem ?? "The save file cannot be read";
+                return info;
             }
-            if (Info.BackupOnly) Info.Problem = "The save file is damaged; its backup is intact";
+            if (info.BackupOnly) info.Problem = "The save file is damaged; its backup is intact";
 
             // A missing schema reads as 0, which counts as older. Only a number above Schema marks
             // the slot Newer.
-            Info.Newer = Document.Int("schema", 0) > Schema;
-            JsonObject Meta = Document.Obj("meta") ?? new JsonObject();
-            Info.Name = Meta.Str("name", id);
-            string Code = Document.Str("worldCode", "");
-            Info.WorldCode = WorldCode.IsValid(Code) ? Code : "";
-            Info.Day = Meta.Int("day", 0);
-            Info.Difficulty = Meta.Str("difficulty", "");
-            Info.Mode = Meta.Str("mode", "");
-            int Ascension = Meta.Int("ascension", 0);
+            info.Newer = document.Int("schema", 0) > Schema;
+            JsonObject meta = document.Obj("meta") ?? new JsonObject();
+            info.Name = meta.Str("name", id);
+            string code = document.Str("worldCode", "");
+            info.WorldCode = WorldCode.IsValid(code) ? code : "";
+            info.Day = meta.Int("day", 0);
+            info.Difficulty = meta.Str("difficulty", "");
+            info.Mode = meta.Str("mode", "");
+            int ascension = meta.Int("ascension", 0);
             // For example, mode "Hard" with ascension 3 becomes "Hard, Ascension " followed by
             // EndlessMode.Numeral(3).
-            if (Ascension > 0)
-                Info.Mode = (Info.Mode.Length > 0 ? Info.Mode + ", " : "") + "Ascension " + EndlessMode.Numeral(Ascension);
+            if (ascension > 0)
+                info.Mode = (info.Mode.Length > 0 ? info.Mode + ", " : "") + "Ascension " + EndlessMode.Numeral(ascension);
 
             // A missing or unparsable date leaves SavedUtc at DateTime.MinValue, which sorts such
             // slots last in List.
-            DateTime Saved;
-            if (DateTime.TryParse(Meta.Str("savedUtc", ""), CultureInfo.InvariantCulture,
-                DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out Saved)) Info.SavedUtc = Saved;
+            DateTime saved;
+            if (DateTime.TryParse(meta.Str("savedUtc", ""), CultureInfo.InvariantCulture,
+                DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out saved)) info.SavedUtc = saved;
 
-            List<string> Names = new List<string>();
-            JsonArray Array = Meta.Arr("players");
-            if (Array != null) foreach (JsonNode Node in Array.Items)
+            List<string> names = new List<string>();
+            JsonArray players = meta.Arr("players");
+            if (players != null) foreach (JsonNode node in players.Items)
             {
-                JsonValue Value = Node as JsonValue;
-                if (Value != null) Names.Add(Value.Text(""));
+                JsonValue value = node as JsonValue;
+                if (value != null) names.Add(value.Text(""));
             }
-            Info.Players = string.Join(", ", Names.ToArray());
-            return Info;
+            info.Players = string.Join(", ", names.ToArray());
+            return info;
         }
 
         // Never throws: a file that cannot be parsed is simply an unreadable save.
@@ -178,16 +178,16 @@ namespace MuckAscendant.Systems.Save
             problem = null;
             try
             {
-                JsonObject Document = Json.ParseObject(File.ReadAllText(path, Encoding.UTF8));
+                JsonObject document = Json.ParseObject(File.ReadAllText(path, Encoding.UTF8));
                 // A file that parses but lacks the format marker is reported as a foreign file,
                 // not as damage.
-                if (Document.Str("format", "") != Format) { problem = "Not a Muck Ascendant save"; return null; }
-                return Document;
+                if (document.Str("format", "") != Format) { problem = "Not a Muck Ascendant save"; return null; }
+                return document;
             }
-            catch (Exception E)
+            catch (Exception e)
             {
-                problem = E is JsonException ? "The save file is damaged" : "The save file cannot be read";
-                Log.Warn("Save " + path + ": " + E.Message);
+                problem = e is JsonException ? "The save file is damaged" : "The save file cannot be read";
+                Log.Warn("Save " + path + ": " + e.Message);
                 return null;
             }
         }
@@ -197,30 +197,30 @@ namespace MuckAscendant.Systems.Save
             problem = null;
             if (!ValidId(id)) { problem = "Invalid save slot"; return null; }
 
-            JsonObject Document = File.Exists(MainPath(id)) ? TryRead(MainPath(id), out problem) : null;
+            JsonObject document = File.Exists(MainPath(id)) ? TryRead(MainPath(id), out problem) : null;
             // A missing or unreadable main file falls back to the backup. If both fail, the main
             // file's reason is reported.
-            if (Document == null && File.Exists(BackupPath(id)))
+            if (document == null && File.Exists(BackupPath(id)))
             {
-                JsonObject Backup = TryRead(BackupPath(id), out string BackupProblem);
-                if (Backup != null)
+                JsonObject backup = TryRead(BackupPath(id), out string backupProblem);
+                if (backup != null)
                 {
                     Log.Warn("Save " + id + ": the main file is unreadable, its backup was loaded instead.");
-                    Document = Backup;
+                    document = backup;
                 }
             }
-            if (Document == null)
+            if (document == null)
             {
                 if (problem == null) problem = "The save file cannot be read";
                 return null;
             }
             // Older schemas are returned as they are; only a newer one is refused.
-            if (Document.Int("schema", 0) > Schema)
+            if (document.Int("schema", 0) > Schema)
             {
                 problem = "This save was made with a newer Muck Ascendant";
                 return null;
             }
-            return Document;
+            return document;
         }
 
         // Returns null on success, otherwise the reason. The previous save is never replaced unless the
@@ -231,52 +231,52 @@ namespace MuckAscendant.Systems.Save
             try
             {
                 Directory.CreateDirectory(Folder);
-                string Text = Json.Write(document, true);
-                string Tmp = TempPath(id);
-                string Main = MainPath(id);
-                string Backup = BackupPath(id);
+                string text = Json.Write(document, true);
+                string temp = TempPath(id);
+                string main = MainPath(id);
+                string backup = BackupPath(id);
 
-                byte[] Bytes = Encoding.ASCII.GetBytes(Text);
-                using (FileStream Stream = new FileStream(Tmp, FileMode.Create, FileAccess.Write, FileShare.None))
+                byte[] bytes = Encoding.ASCII.GetBytes(text);
+                using (FileStream stream = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None))
                 {
-                    Stream.Write(Bytes, 0, Bytes.Length);
+                    stream.Write(bytes, 0, bytes.Length);
                     // Flush(true) pushes the bytes through to the disk before the file is read
                     // back.
-                    Stream.Flush(true);
+                    stream.Flush(true);
                 }
                 // The temp file must parse and carry the format marker. Otherwise the exception
-                // leaves Main and Backup untouched and only the .tmp remains.
-                if (Json.ParseObject(File.ReadAllText(Tmp, Encoding.ASCII)).Str("format", "") != Format)
+                // leaves main and backup untouched and only the .tmp remains.
+                if (Json.ParseObject(File.ReadAllText(temp, Encoding.ASCII)).Str("format", "") != Format)
                     throw new IOException("verification failed");
 
                 // A slot's first save has nothing to back up, so the temp file is simply renamed
                 // and any existing backup is kept.
-                if (!File.Exists(Main))
+                if (!File.Exists(main))
                 {
-                    File.Move(Tmp, Main);
+                    File.Move(temp, main);
                 }
                 else
                 {
-                    // File.Replace moves Tmp into Main and the old Main into Backup in one call,
+                    // File.Replace moves temp into main and the old main into backup in one call,
                     // overwriting the previous backup.
-                    try { File.Replace(Tmp, Main, Backup, true); }
-                    catch (Exception E)
+                    try { File.Replace(temp, main, backup, true); }
+                    catch (Exception e)
                     {
                         // Fall back to copying, keeping the previous file as the backup.
-                        Log.Debug("File.Replace is not available (" + E.Message + "), copying instead.");
-                        // The old Main is copied to Backup before it is overwritten, so a failure
+                        Log.Debug("File.Replace is not available (" + e.Message + "), copying instead.");
+                        // The old main is copied to backup before it is overwritten, so a failure
                         // between the two copies still leaves a readable save.
-                        File.Copy(Main, Backup, true);
-                        File.Copy(Tmp, Main, true);
-                        File.Delete(Tmp);
+                        File.Copy(main, backup, true);
+                        File.Copy(temp, main, true);
+                        File.Delete(temp);
                     }
                 }
                 return null;
             }
-            catch (Exception E)
+            catch (Exception e)
             {
-                Log.Error("Saving slot " + id + " failed: " + E);
-                return E.Message;
+                Log.Error("Saving slot " + id + " failed: " + e);
+                return e.Message;
             }
         }
 
@@ -287,13 +287,13 @@ namespace MuckAscendant.Systems.Save
             {
                 // The .tmp left by an interrupted write is removed too. A failure part-way leaves
                 // the files already deleted gone and returns false.
-                foreach (string Path in new[] { MainPath(id), BackupPath(id), TempPath(id) })
-                    if (File.Exists(Path)) File.Delete(Path);
+                foreach (string path in new[] { MainPath(id), BackupPath(id), TempPath(id) })
+                    if (File.Exists(path)) File.Delete(path);
                 return true;
             }
-            catch (Exception E)
+            catch (Exception e)
             {
-                Log.Error("Deleting save " + id + " failed: " + E.Message);
+                Log.Error("Deleting save " + id + " failed: " + e.Message);
                 return false;
             }
         }
@@ -304,7 +304,7 @@ namespace MuckAscendant.Systems.Save
             if (!ValidId(id) || !File.Exists(BackupPath(id))) return false;
             // The backup stays in place, so both files hold the same save afterwards.
             try { File.Copy(BackupPath(id), MainPath(id), true); return true; }
-            catch (Exception E) { Log.Error("Restoring the backup of " + id + " failed: " + E.Message); return false; }
+            catch (Exception e) { Log.Error("Restoring the backup of " + id + " failed: " + e.Message); return false; }
         }
     }
 }

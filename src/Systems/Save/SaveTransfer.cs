@@ -31,8 +31,8 @@ namespace MuckAscendant.Systems.Save
 
         public static void Init()
         {
-            ModNet.OnHost(NetOp.SnapshotChunk, delegate (int Sender, Packet Packet) { Receive(Sender, Packet, true); });
-            ModNet.OnClient(NetOp.RestoreChunk, delegate (int Sender, Packet Packet) { Receive(Sender, Packet, false); });
+            ModNet.OnHost(NetOp.SnapshotChunk, delegate (int sender, Packet packet) { Receive(sender, packet, true); });
+            ModNet.OnClient(NetOp.RestoreChunk, delegate (int sender, Packet packet) { Receive(sender, packet, false); });
             Session.Ended += incoming.Clear;
             Session.Starting += incoming.Clear;
         }
@@ -41,18 +41,18 @@ namespace MuckAscendant.Systems.Save
 
         private static List<byte[]> Split(string text)
         {
-            byte[] All = Encoding.UTF8.GetBytes(text ?? "");
-            List<byte[]> Parts = new List<byte[]>();
+            byte[] bytes = Encoding.UTF8.GetBytes(text ?? "");
+            List<byte[]> parts = new List<byte[]>();
             // Empty text still yields one empty chunk, so every transfer has at least one. For
             // example, 40,000 bytes become chunks of 16,384, 16,384 and 7,232.
-            for (int Offset = 0; Offset < All.Length || Parts.Count == 0; Offset += ChunkSize)
+            for (int offset = 0; offset < bytes.Length || parts.Count == 0; offset += ChunkSize)
             {
-                int Size = Mathf.Min(ChunkSize, All.Length - Offset);
-                byte[] Part = new byte[Mathf.Max(0, Size)];
-                if (Size > 0) Buffer.BlockCopy(All, Offset, Part, 0, Size);
-                Parts.Add(Part);
+                int size = Mathf.Min(ChunkSize, bytes.Length - offset);
+                byte[] part = new byte[Mathf.Max(0, size)];
+                if (size > 0) Buffer.BlockCopy(bytes, offset, part, 0, size);
+                parts.Add(part);
             }
-            return Parts;
+            return parts;
         }
 
         private static void WriteChunk(Packet packet, int transfer, TransferKind kind, int index, int count, byte[] part)
@@ -68,36 +68,36 @@ namespace MuckAscendant.Systems.Save
 
         public static bool SendToHost(TransferKind kind, string text)
         {
-            List<byte[]> Parts = Split(text);
-            if (Parts.Count > MaxChunks)
+            List<byte[]> parts = Split(text);
+            if (parts.Count > MaxChunks)
             {
-                Log.Error("Save transfer " + kind + " is too large (" + Parts.Count + " chunks).");
+                Log.Error("Save transfer " + kind + " is too large (" + parts.Count + " chunks).");
                 return false;
             }
-            int Transfer = nextTransfer++;
-            for (int I = 0; I < Parts.Count; I++)
+            int transfer = nextTransfer++;
+            for (int i = 0; i < parts.Count; i++)
             {
-                int Index = I;
-                ModNet.Request(NetOp.SnapshotChunk, delegate (Packet P) { WriteChunk(P, Transfer, kind, Index, Parts.Count, Parts[Index]); });
+                int index = i;
+                ModNet.Request(NetOp.SnapshotChunk, delegate (Packet p) { WriteChunk(p, transfer, kind, index, parts.Count, parts[index]); });
             }
             return true;
         }
 
         public static bool SendToPlayer(int clientId, TransferKind kind, string text)
         {
-            List<byte[]> Parts = Split(text);
-            if (Parts.Count > MaxChunks)
+            List<byte[]> parts = Split(text);
+            if (parts.Count > MaxChunks)
             {
-                Log.Error("Save transfer " + kind + " to player " + clientId + " is too large (" + Parts.Count + " chunks).");
+                Log.Error("Save transfer " + kind + " to player " + clientId + " is too large (" + parts.Count + " chunks).");
                 return false;
             }
-            int Transfer = nextTransfer++;
-            for (int I = 0; I < Parts.Count; I++)
+            int transfer = nextTransfer++;
+            for (int i = 0; i < parts.Count; i++)
             {
-                int Index = I;
+                int index = i;
                 // A failed send stops here, and the player drops the chunks already sent after
                 // ExpireSeconds.
-                if (!ModNet.SendTo(clientId, NetOp.RestoreChunk, delegate (Packet P) { WriteChunk(P, Transfer, kind, Index, Parts.Count, Parts[Index]); }))
+                if (!ModNet.SendTo(clientId, NetOp.RestoreChunk, delegate (Packet p) { WriteChunk(p, transfer, kind, index, parts.Count, parts[index]); }))
                     return false;
             }
             return true;
@@ -122,59 +122,59 @@ namespace MuckAscendant.Systems.Save
 
         private static void Receive(int sender, Packet packet, bool atHost)
         {
-            int Transfer = NetRead.Int(packet, 1, int.MaxValue, "transfer");
-            TransferKind Kind = NetRead.Enum<TransferKind>(packet, "kind");
-            int Count = NetRead.Int(packet, 1, MaxChunks, "chunk count");
-            // Index is bounded by Count, so Parts[Index] below stays in range.
-            int Index = NetRead.Int(packet, 0, Count - 1, "chunk");
-            int Length = NetRead.Int(packet, 0, ChunkSize, "chunk length");
-            if (!NetRead.Has(packet, Length)) throw new NetFormatException("chunk is shorter than announced");
-            byte[] Part = packet.ReadBytes(Length, true);
+            int transfer = NetRead.Int(packet, 1, int.MaxValue, "transfer");
+            TransferKind kind = NetRead.Enum<TransferKind>(packet, "kind");
+            int count = NetRead.Int(packet, 1, MaxChunks, "chunk count");
+            // index is bounded by count, so entry.Parts[index] below stays in range.
+            int index = NetRead.Int(packet, 0, count - 1, "chunk");
+            int length = NetRead.Int(packet, 0, ChunkSize, "chunk length");
+            if (!NetRead.Has(packet, length)) throw new NetFormatException("chunk is shorter than announced");
+            byte[] part = packet.ReadBytes(length, true);
 
             // Snapshots may only reach the host and every other kind only a player, as the class
             // comment sets out.
-            if (Kind != TransferKind.PlayerSnapshot && atHost) throw new NetFormatException("transfer " + Kind + " in the wrong direction");
-            if (Kind == TransferKind.PlayerSnapshot && !atHost) throw new NetFormatException("transfer " + Kind + " in the wrong direction");
+            if (kind != TransferKind.PlayerSnapshot && atHost) throw new NetFormatException("transfer " + kind + " in the wrong direction");
+            if (kind == TransferKind.PlayerSnapshot && !atHost) throw new NetFormatException("transfer " + kind + " in the wrong direction");
 
             ExpireOld();
             // The sender plus one fills the high 32 bits and the transfer id the low 32, keeping
             // senders apart. For example, sender 3 with transfer 7 gives (4 << 32) | 7. The count
             // below reads the same high half.
-            long Key = ((long)(sender + 1) << 32) | (uint)Transfer;
-            Incoming Entry;
-            if (!incoming.TryGetValue(Key, out Entry))
+            long key = ((long)(sender + 1) << 32) | (uint)transfer;
+            Incoming entry;
+            if (!incoming.TryGetValue(key, out entry))
             {
-                int Open = 0;
-                foreach (long K in incoming.Keys) if ((K >> 32) == (sender + 1)) Open++;
-                if (Open >= MaxOpenPerSender) throw new NetFormatException("too many open transfers");
-                Entry = new Incoming { Kind = Kind, Parts = new byte[Count][], Started = Time.unscaledTime };
-                incoming[Key] = Entry;
+                int open = 0;
+                foreach (long k in incoming.Keys) if ((k >> 32) == (sender + 1)) open++;
+                if (open >= MaxOpenPerSender) throw new NetFormatException("too many open transfers");
+                entry = new Incoming { Kind = kind, Parts = new byte[count][], Started = Time.unscaledTime };
+                incoming[key] = entry;
             }
             // Every later chunk must repeat the kind and count of the first.
-            if (Entry.Kind != Kind || Entry.Parts.Length != Count) throw new NetFormatException("transfer changed its shape");
+            if (entry.Kind != kind || entry.Parts.Length != count) throw new NetFormatException("transfer changed its shape");
             // A repeated chunk replaces the earlier copy without being counted twice.
-            if (Entry.Parts[Index] == null) Entry.Received++;
-            Entry.Parts[Index] = Part;
+            if (entry.Parts[index] == null) entry.Received++;
+            entry.Parts[index] = part;
 
-            if (Entry.Received < Count) return;
+            if (entry.Received < count) return;
             // The entry is removed before the handlers run, so a handler that throws leaves no
             // finished transfer behind.
-            incoming.Remove(Key);
+            incoming.Remove(key);
 
-            int Total = 0;
-            foreach (byte[] Chunk in Entry.Parts) Total += Chunk.Length;
-            byte[] All = new byte[Total];
-            int Offset = 0;
-            foreach (byte[] Chunk in Entry.Parts) { Buffer.BlockCopy(Chunk, 0, All, Offset, Chunk.Length); Offset += Chunk.Length; }
-            string Text = Encoding.UTF8.GetString(All);
+            int total = 0;
+            foreach (byte[] chunk in entry.Parts) total += chunk.Length;
+            byte[] bytes = new byte[total];
+            int offset = 0;
+            foreach (byte[] chunk in entry.Parts) { Buffer.BlockCopy(chunk, 0, bytes, offset, chunk.Length); offset += chunk.Length; }
+            string text = Encoding.UTF8.GetString(bytes);
 
             if (atHost)
             {
-                if (ReceivedByHost != null) ReceivedByHost(sender, Kind, Text);
+                if (ReceivedByHost != null) ReceivedByHost(sender, kind, text);
             }
             else
             {
-                if (ReceivedByPlayer != null) ReceivedByPlayer(Kind, Text);
+                if (ReceivedByPlayer != null) ReceivedByPlayer(kind, text);
             }
         }
 
@@ -183,9 +183,9 @@ namespace MuckAscendant.Systems.Save
             // Keys are collected first because removing from a Dictionary while enumerating it
             // throws.
             expired.Clear();
-            foreach (KeyValuePair<long, Incoming> Pair in incoming)
-                if (Time.unscaledTime - Pair.Value.Started > ExpireSeconds) expired.Add(Pair.Key);
-            foreach (long Key in expired) incoming.Remove(Key);
+            foreach (KeyValuePair<long, Incoming> pair in incoming)
+                if (Time.unscaledTime - pair.Value.Started > ExpireSeconds) expired.Add(pair.Key);
+            foreach (long key in expired) incoming.Remove(key);
         }
     }
 }

@@ -61,37 +61,37 @@ namespace MuckAscendant.Systems.Save
         public static string Clean(string text)
         {
             if (string.IsNullOrEmpty(text)) return "";
-            StringBuilder Builder = new StringBuilder(Length);
-            string Upper = text.ToUpperInvariant();
-            for (int I = 0; I < Upper.Length; I++)
+            StringBuilder builder = new StringBuilder(Length);
+            string upper = text.ToUpperInvariant();
+            for (int i = 0; i < upper.Length; i++)
             {
-                char C = Upper[I];
-                if (Builder.Length >= Length) break;
-                if ((C >= 'A' && C <= 'Z') || (C >= '0' && C <= '9')) Builder.Append(C);
+                char c = upper[i];
+                if (builder.Length >= Length) break;
+                if ((c >= 'A' && c <= 'Z') || (c >= '0' && c <= '9')) builder.Append(c);
             }
-            return Builder.ToString();
+            return builder.ToString();
         }
 
         // A fresh code no local save uses; after a thousand attempts a taken one is accepted.
         public static string Generate()
         {
-            HashSet<string> Taken = new HashSet<string>(StringComparer.Ordinal);
+            HashSet<string> taken = new HashSet<string>(StringComparer.Ordinal);
             Log.Guard("Collect world codes", delegate
             {
-                foreach (SaveSlotInfo Slot in SaveStore.List())
-                    if (IsValid(Slot.WorldCode)) Taken.Add(Slot.WorldCode);
-                foreach (string Known in ClientSaves.Codes()) Taken.Add(Known);
+                foreach (SaveSlotInfo slot in SaveStore.List())
+                    if (IsValid(slot.WorldCode)) taken.Add(slot.WorldCode);
+                foreach (string known in ClientSaves.Codes()) taken.Add(known);
             });
 
-            char[] Code = new char[Length];
-            for (int Attempt = 0; ; Attempt++)
+            char[] code = new char[Length];
+            for (int attempt = 0; ; attempt++)
             {
                 // There are 26³ × 10³ = 17,576,000 possible codes.
-                for (int I = 0; I < 3; I++) Code[I] = (char)('A' + random.Next(26));
-                for (int I = 3; I < 6; I++) Code[I] = (char)('0' + random.Next(10));
-                string Candidate = new string(Code);
-                // Attempt > 1000 ends the loop, so Generate always returns.
-                if (!Taken.Contains(Candidate) || Attempt > 1000) return Candidate;
+                for (int i = 0; i < 3; i++) code[i] = (char)('A' + random.Next(26));
+                for (int i = 3; i < Length; i++) code[i] = (char)('0' + random.Next(10));
+                string candidate = new string(code);
+                // attempt > 1000 ends the loop, so Generate always returns.
+                if (!taken.Contains(candidate) || attempt > 1000) return candidate;
             }
         }
 
@@ -104,10 +104,10 @@ namespace MuckAscendant.Systems.Save
             if (Changed == null) return;
             // Each handler is called on its own, so one that throws does not stop the rest from
             // running.
-            foreach (Delegate Step in Changed.GetInvocationList())
+            foreach (Delegate d in Changed.GetInvocationList())
             {
-                Action<string> Handler = (Action<string>)Step;
-                Log.Guard("World code -> " + Handler.Method.DeclaringType?.Name, delegate { Handler(code); });
+                Action<string> handler = (Action<string>)d;
+                Log.Guard("World code -> " + handler.Method.DeclaringType?.Name, delegate { handler(code); });
             }
         }
 
@@ -120,8 +120,8 @@ namespace MuckAscendant.Systems.Save
             Active = null;
             if (!host) return;
 
-            string Loaded = loadedSave != null ? loadedSave.Str("worldCode", null) : null;
-            if (IsValid(Loaded)) { Set(Loaded, "loaded save"); return; }
+            string loaded = loadedSave != null ? loadedSave.Str("worldCode", null) : null;
+            if (IsValid(loaded)) { Set(loaded, "loaded save"); return; }
 
             Set(Generate(), loadedSave != null ? "new code for an older save" : "new world");
         }
@@ -144,27 +144,27 @@ namespace MuckAscendant.Systems.Save
         public static void AnnounceToAll()
         {
             if (!Session.IsHost || !IsValid(Active) || Server.clients == null) return;
-            List<int> Peers = new List<int>();
-            foreach (KeyValuePair<int, Client> Pair in Server.clients)
-                if (Pair.Value != null && Pair.Value.player != null && ModNet.PeerProtocol(Pair.Key) > 0) Peers.Add(Pair.Key);
-            int Local = LocalClient.instance != null ? LocalClient.instance.myId : -1;
+            List<int> peers = new List<int>();
+            foreach (KeyValuePair<int, Client> pair in Server.clients)
+                if (pair.Value != null && pair.Value.player != null && ModNet.PeerProtocol(pair.Key) > 0) peers.Add(pair.Key);
+            int localId = LocalClient.instance != null ? LocalClient.instance.myId : -1;
             // The host's own id is added so the line also reaches its own chat.
-            if (!Peers.Contains(Local)) Peers.Add(Local);
-            foreach (int Client in Peers) ModNet.SendChatLine(Client, Line(Active));
+            if (!peers.Contains(localId)) peers.Add(localId);
+            foreach (int client in peers) ModNet.SendChatLine(client, Line(Active));
         }
 
         public static string ApplyManual(string text)
         {
-            string Code = Clean(text);
+            string code = Clean(text);
             // Input is cleaned first, so "cag-881" is accepted as "CAG881".
-            if (!IsValid(Code)) return "A world code is 3 letters and 3 digits, for example CAG881.";
+            if (!IsValid(code)) return "A world code is 3 letters and 3 digits, for example CAG881.";
             if (!Session.InGame) return "Join a match first.";
-            if (Code == Active) return "World code " + Code + " is already active.";
+            if (code == Active) return "World code " + code + " is already active.";
 
-            Set(Code, "entered by hand");
+            Set(code, "entered by hand");
             // A friend only changes its own code; only a host announces it.
             if (Session.IsHost) AnnounceToAll();
-            return "World code " + Code + " applied.";
+            return "World code " + code + " applied.";
         }
 
         // ---- reading a host's code from chat --------------------------------
@@ -176,7 +176,7 @@ namespace MuckAscendant.Systems.Save
             {
                 // The exception is caught here so it does not reach the game's chat code.
                 try { Detect(fromUser, message); }
-                catch (Exception E) { Log.PatchFailed("ChatBox.AppendMessage", E); }
+                catch (Exception e) { Log.PatchFailed("ChatBox.AppendMessage", e); }
             }
         }
 
@@ -186,22 +186,22 @@ namespace MuckAscendant.Systems.Save
 
             // A host trusts only itself: a friend's "World Code: XXX" must not restamp its save. A
             // friend trusts only its host and the lines without a sender.
-            bool Host = Session.IsHost;
-            if (Host ? fromUser != HostClientId : (fromUser != -1 && fromUser != HostClientId)) return;
+            bool isHost = Session.IsHost;
+            if (isHost ? fromUser != HostClientId : (fromUser != -1 && fromUser != HostClientId)) return;
 
             // Trimming lets a bare code with surrounding spaces match Exact.
-            string Plain = Tags.Replace(message, "").Trim();
-            string Found = null;
-            Match Line = Announced.Match(Plain);
-            if (Line.Success) Found = Line.Groups[1].Value;
-            else if (Exact.IsMatch(Plain)) Found = Plain;
+            string plain = Tags.Replace(message, "").Trim();
+            string found = null;
+            Match match = Announced.Match(plain);
+            if (match.Success) found = match.Groups[1].Value;
+            else if (Exact.IsMatch(plain)) found = plain;
             // A line carrying the active code stops here, so a host's own announcement read back
             // from chat does not trigger another one.
-            if (Found == null || Found == Active) return;
+            if (found == null || found == Active) return;
 
-            Set(Found, "chat");
+            Set(found, "chat");
             // A host that picks up a new code from its own chat shares it with everyone.
-            if (Host && Session.InGame) AnnounceToAll();
+            if (isHost && Session.InGame) AnnounceToAll();
         }
     }
 }

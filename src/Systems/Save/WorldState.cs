@@ -227,7 +227,7 @@ namespace MuckAscendant.Systems.Save
         {
             // The hash is stored as a double because every uint fits exactly in one;
             // CompareFingerprint casts it back to uint.
-            return new JsonObject().Set("end", GenerationEnd).Set("count", GenerationCount).Set("hash", (double)GenerationHash);
+            return new JsonObject().Set("end", GenerationEnd).Set("count", GenerationCount).Set("hash", GenerationHash);
         }
 
         /// <summary>Why a save's fingerprint does not match this world, or null when it does.</summary>
@@ -307,9 +307,9 @@ namespace MuckAscendant.Systems.Save
             if (resources == null) return damaged;
             foreach (int id in generated)
             {
-                GameObject gone;
-                if (!resources.list.TryGetValue(id, out gone) || gone == null) continue;
-                Hitable hitable = gone.GetComponent<Hitable>();
+                GameObject target;
+                if (!resources.list.TryGetValue(id, out target) || target == null) continue;
+                Hitable hitable = target.GetComponent<Hitable>();
                 // Objects at zero hp are handled as removals, and objects at full hp are not
                 // damaged, so neither is listed here.
                 if (hitable == null || hitable.hp <= 0 || hitable.hp >= hitable.maxHp) continue;
@@ -496,9 +496,9 @@ namespace MuckAscendant.Systems.Save
             if (resources == null || shrineMobs == null) return list;
             foreach (int id in generated)
             {
-                GameObject gone;
-                if (!resources.list.TryGetValue(id, out gone) || gone == null) continue;
-                ShrineInteractable shrine = gone.GetComponentInChildren<ShrineInteractable>(true);
+                GameObject target;
+                if (!resources.list.TryGetValue(id, out target) || target == null) continue;
+                ShrineInteractable shrine = target.GetComponentInChildren<ShrineInteractable>(true);
                 // Only started shrines with a mob list are saved.
                 int[] mobIds = shrine != null && shrine.started ? shrineMobs(shrine) : null;
                 if (mobIds == null) continue;
@@ -880,9 +880,9 @@ namespace MuckAscendant.Systems.Save
                 foreach (JsonNode node in shrines.Items)
                 {
                     JsonObject record = node as JsonObject;
-                    GameObject gone;
-                    if (record == null || !resources.list.TryGetValue(record.Int("id", -1), out gone) || gone == null) continue;
-                    ShrineInteractable shrine = gone.GetComponentInChildren<ShrineInteractable>(true);
+                    GameObject target;
+                    if (record == null || !resources.list.TryGetValue(record.Int("id", -1), out target) || target == null) continue;
+                    ShrineInteractable shrine = target.GetComponentInChildren<ShrineInteractable>(true);
                     JsonArray mobList = record.Arr("mobs");
                     // Shrines already running are left alone, so a battle is never started twice.
                     if (shrine == null || shrine.started || mobList == null) continue;
