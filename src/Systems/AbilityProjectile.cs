@@ -179,7 +179,7 @@ namespace MuckAscendant.Systems
             if (kind == ProjectileKind.StormOrb)
             {
                 Vfx.Explosion(transform.position, new Color(0.72f, 0.32f, 1f), 4f);
-                Sfx.Play("ElectroHitFx", transform.position, 1f, 0.8f, 70f);
+                Sfx.Play(Sfx.Electric, transform.position, 1f, 0.8f, 70f);
                 if (own) Chain(transform.position);
             }
             else if (kind == ProjectileKind.VoidBolt)

@@ -412,7 +412,7 @@ namespace MuckAscendant.Systems {
                 .Append("   time ").Append(F(DayCycle.time)).Append(DayCycle.time > 0.5f ? " (night)" : " (day)")
                 .Append("   difficulty ").Append(GameManager.gameSettings.difficulty).Append('\n');
             text.Append("Gear tier ").Append(F(ProgressionScaler.GearTier)).Append(" / ")
-                .Append(F(6f))
+                .Append(F(ProgressionScaler.MaxTier))
                 .Append("   mod scaling: health x").Append(F(ProgressionScaler.Health))
                 .Append("  damage x").Append(F(ProgressionScaler.Damage))
                 .Append("  loot x").Append(F(ProgressionScaler.Loot)).Append('\n');
@@ -455,7 +455,7 @@ namespace MuckAscendant.Systems {
             GUI.matrix = Matrix4x4.Scale(new Vector3(scale, scale, 1f));
             bool allowed = Allowed;
             GUILayout.BeginArea(new Rect(30f, 60f, PanelWidth, allowed ? 1000f : 330f), box);
-            GUILayout.Label("Muck Ascendant 4.1.1" + (allowed ? " - test panel" : ""), header);
+            GUILayout.Label("Muck Ascendant " + AscendantPlugin.Version + (allowed ? " - test panel" : ""), header);
             // The World Code is shown even when the test tools are not allowed.
             DrawWorldCode();
             if (!allowed) {

@@ -29,12 +29,12 @@ namespace MuckAscendant.Systems
                 PlayerFxKind effect = NetRead.Enum<PlayerFxKind>(packet, "effect");
                 Vector3 from = NetRead.Position(packet, "from");
                 Vector3 to = NetRead.Position(packet, "to");
-                ModNet.Broadcast(NetOp.PlayerFx, delegate (Packet gift)
+                ModNet.Broadcast(NetOp.PlayerFx, delegate (Packet relay)
                 {
-                    gift.Write(sender);
-                    gift.Write((int)effect);
-                    gift.Write(from);
-                    gift.Write(to);
+                    relay.Write(sender);
+                    relay.Write((int)effect);
+                    relay.Write(from);
+                    relay.Write(to);
                 });
             });
 

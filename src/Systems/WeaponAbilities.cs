@@ -78,7 +78,7 @@ namespace MuckAscendant.Systems
             // and the click is not forwarded to UseInventory.
             if (!cooldown.Ready)
             {
-                Sfx.PlayFlat("Swing2", DashSeconds, 1.9f);
+                Sfx.PlayFlat(Sfx.Swing, 0.2f, 1.9f);
                 return false;
             }
             Transform camera = PlayerMovement.Instance.playerCam;
@@ -104,7 +104,7 @@ namespace MuckAscendant.Systems
             {
                 baseCooldown = ModConfig.ScepterCooldown.Value;
                 PlayerFx.Play(PlayerFxKind.StormOrb, Muzzle(camera), camera.forward);
-                Vfx.Shake(camera.position, 10f, DashSeconds);
+                Vfx.Shake(camera.position, 10f, 0.2f);
             }
             else
             {
@@ -229,7 +229,7 @@ namespace MuckAscendant.Systems
                     ModNet.Request(NetOp.RequestCharm, w => w.Write(charm.id));
                 });
             // The sound plays only when the choice actually opened.
-            if (offered) Sfx.PlayFlat("pickup_orange", 0.7f, 0.7f);
+            if (offered) Sfx.PlayFlat(Sfx.Reward, 0.7f, 0.7f);
             return offered;
         }
 
@@ -293,7 +293,7 @@ namespace MuckAscendant.Systems
                 return false;
             }
             if (!TakeOne(EnderContent.AbyssalHorn)) return false;
-            Sfx.PlayFlat("TitanSpawn", 0.7f, 1.3f);
+            Sfx.PlayFlat(Sfx.Titan, 0.7f, 1.3f);
             ModNet.Request(NetOp.RequestEnderBob, w => w.Write(PlayerMovement.Instance.transform.position));
             return true;
         }
@@ -314,9 +314,9 @@ namespace MuckAscendant.Systems
                     !ItemManager.Instance.allPowerups.TryGetValue(id, out charm) || !CharmRegistry.IsCharm(charm))
                     throw new NetFormatException("powerup " + id + " is not a charm");
                 // An unknown or missing sender is ignored without an error.
-                if (GameManager.players == null || !GameManager.players.TryGetValue(sender, out PlayerManager envoy) || envoy == null) return;
+                if (GameManager.players == null || !GameManager.players.TryGetValue(sender, out PlayerManager player) || player == null) return;
                 // The charm is dropped one unit above the sender, not put into an inventory here.
-                PerkChoiceUI.DropPowerup(id, envoy.transform.position + Vector3.up);
+                PerkChoiceUI.DropPowerup(id, player.transform.position + Vector3.up);
             });
         }
         [HarmonyPatch(typeof(HitBox), "UseHitbox")]

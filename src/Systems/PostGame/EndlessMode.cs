@@ -190,10 +190,9 @@ namespace MuckAscendant.Systems.PostGame
             {
                 // Each handler runs on its own through Log.Guard instead of invoking the event
                 // once.
-                Delegate[] delegates = PhaseChanged.GetInvocationList();
-                foreach (var handler_ in delegates)
+                foreach (var subscriber in PhaseChanged.GetInvocationList())
                 {
-                    var handler = (Action<VoyagePhase, VoyagePhase>)handler_;
+                    var handler = (Action<VoyagePhase, VoyagePhase>)subscriber;
                     Log.Guard("Voyage phase -> " + handler.Method.DeclaringType?.Name,
                         () => handler(old, phase));
                 }
@@ -226,7 +225,7 @@ namespace MuckAscendant.Systems.PostGame
         private static void SendTo(int client)
         {
             // Peers reporting a protocol below 4 get no direct state send.
-            if (Session.IsHost && ModNet.PeerProtocol(client) >= 4)
+            if (Session.IsHost && ModNet.PeerProtocol(client) >= ModNet.PostGameProtocol)
                 ModNet.SendTo(client, NetOp.PostGameState, Write);
         }
 

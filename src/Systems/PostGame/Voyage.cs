@@ -116,7 +116,7 @@ namespace MuckAscendant.Systems.PostGame
                 : "The ship is repaired. Where does the journey lead?";
             // The sound plays only when the window actually opened.
             if (ChoiceWindow.Instance.Show("The Ship Is Ready", blurb, options, true))
-                Sfx.PlayFlat("WindHitFx", 0.6f, 0.8f);
+                Sfx.PlayFlat(Sfx.Wind, 0.6f, 0.8f);
         }
 
         // A client never acts on what it chose; it only asks the host.
@@ -304,7 +304,7 @@ namespace MuckAscendant.Systems.PostGame
             if (phase == VoyagePhase.Deciding)
             {
                 Banners.Local("Bob Has Fallen", Session.IsHost ? "Choose the crew's fate" : "The host chooses: return to Muck or sail home", gold, 6f);
-                Sfx.PlayFlat("pickup_orange", 1f, 0.7f);
+                Sfx.PlayFlat(Sfx.Reward, 1f, 0.7f);
             }
             else if (phase == VoyagePhase.Returning && instance != null)
             {
@@ -330,7 +330,7 @@ namespace MuckAscendant.Systems.PostGame
             // Always the water level and shore the outbound leg recorded.
             if (shoreKnown) targetWater = shoreWater;
 
-            Sfx.PlayFlat("WaterHitFx", 0.9f, 0.6f);
+            Sfx.PlayFlat(Sfx.Water, 0.9f, 0.6f);
             // Protection lasts four seconds past the animation.
             StatusEffects.Protect(seconds + 4f);
             // The ship is moved by hand while the water falls, so physics is held off meanwhile.
@@ -360,8 +360,8 @@ namespace MuckAscendant.Systems.PostGame
                 // waits for the next fixed update.
                 yield return new WaitForFixedUpdate();
             }
-            Vector3 write = world.water.position;
-            world.water.position = new Vector3(write.x, targetWater, write.z);
+            Vector3 water = world.water.position;
+            world.water.position = new Vector3(water.x, targetWater, water.z);
             if (body != null)
             {
                 // Drop it exactly where it was found; physics never corrects a kinematic body.
