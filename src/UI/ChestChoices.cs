@@ -188,7 +188,7 @@ namespace MuckAscendant.UI
         {
             Player owner = ModNet.PlayerOf(client);
             // A peer below protocol 2 cannot read ChestOffer, so its chest behaves normally.
-            if (owner == null || ModNet.PeerProtocol(client) < 2) return false;
+            if (owner == null || ModNet.PeerProtocol(client) < ModNet.ChestChoiceProtocol) return false;
 
             int open = 0;
             foreach (Offer other in offers.Values)
@@ -250,9 +250,8 @@ namespace MuckAscendant.UI
                 if (options.Count == 0) break;
                 if (LocalClient.instance != null && client == LocalClient.instance.myId)
                 {
-                    Vector3 at = position;
                     if (!(PerkChoiceUI.Instance != null && PerkChoiceUI.Instance.Show(Title, options, delegate(Powerup p)
-                        { PerkChoiceUI.DropPowerup(p.id, at); }, null)))
+                        { PerkChoiceUI.DropPowerup(p.id, position); }, null)))
                         PerkChoiceUI.DropPowerup(options[UnityEngine.Random.Range(0, options.Count)].id, position);
                 }
                 else if (!OfferTo(client, options, position))
@@ -264,24 +263,24 @@ namespace MuckAscendant.UI
 
         private static void ReceivePick(int sender, Packet packet)
         {
-            int offer = NetRead.Int(packet, 1, int.MaxValue, "offer");
+            int id = NetRead.Int(packet, 1, int.MaxValue, "offer");
             int card = NetRead.Int(packet, -1, Cards - 1, "card");
 
             Offer settled;
             // An answer after the host's wait, or a second answer for the same id, lands here. It
             // is expected, so it is not treated as a format error.
-            if (!offers.TryGetValue(offer, out settled))
+            if (!offers.TryGetValue(id, out settled))
             {
                 // Already settled by chance.
-                Log.Debug("Answer to chest choice " + offer + " ignored: it was already settled.");
+                Log.Debug("Answer to chest choice " + id + " ignored: it was already settled.");
                 return;
             }
             // Another client answering this offer is refused, and the offer stays open for its
             // owner.
             if (settled.Client != sender)
-                throw new NetFormatException("chest choice " + offer + " belongs to another player");
+                throw new NetFormatException("chest choice " + id + " belongs to another player");
             // Removed before settling so a repeated answer finds nothing.
-            offers.Remove(offer);
+            offers.Remove(id);
 
             Settle(settled, card);
         }

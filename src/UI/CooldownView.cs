@@ -95,8 +95,8 @@ namespace MuckAscendant.UI
         {
             // When the player is dead or the option is off, Collect isn't called and every tile
             // hides.
-            bool held = Session.LocalPlayerAlive && ModConfig.ShowCooldownHud.Value;
-            int shown = held ? Collect() : 0;
+            bool visible = Session.LocalPlayerAlive && ModConfig.ShowCooldownHud.Value;
+            int shown = visible ? Collect() : 0;
 
             // Total row width, e.g. three tiles: 3*78 + 2*66 = 366, which puts the centres at
             // -144, 0 and 144.

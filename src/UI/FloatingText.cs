@@ -78,9 +78,9 @@ namespace MuckAscendant.UI
 
         private Entry Create(int index)
         {
-            GameObject gameObject = new GameObject("Text" + index);
-            gameObject.transform.SetParent(transform, false);
-            TextMeshPro text = gameObject.AddComponent<TextMeshPro>();
+            GameObject textObject = new GameObject("Text" + index);
+            textObject.transform.SetParent(transform, false);
+            TextMeshPro text = textObject.AddComponent<TextMeshPro>();
 
             // The boss name font is borrowed once the boss UI exists; until then TextMeshPro's
             // default is used.
@@ -95,7 +95,7 @@ namespace MuckAscendant.UI
             text.outlineWidth = 0.12f;
             text.outlineColor = new Color32(0, 0, 0, 255);
 
-            return new Entry { Text = text, Transform = gameObject.transform };
+            return new Entry { Text = text, Transform = textObject.transform };
         }
 
         private void LateUpdate()
@@ -124,7 +124,7 @@ namespace MuckAscendant.UI
             float distance = Vector3.Distance(cam.position, position);
             // Scale grows from 0.4 to 1.15 over the first 12% of life, about 0.14 s, then settles
             // at 1.
-            float pop = t < 0.12f ? Mathf.Lerp(0.4f, Life, t / 0.12f) : 1f;
+            float pop = t < 0.12f ? Mathf.Lerp(0.4f, 1.15f, t / 0.12f) : 1f;
 
             entry.Transform.position = position;
             entry.Transform.rotation = cam.rotation;

@@ -226,7 +226,7 @@ namespace MuckAscendant.UI
             Fill(new Rect(width / 2f - 320f, 12f, 640f, height), new Color(0f, 0f, 0f, 0.6f));
             GUI.Label(new Rect(width / 2f - 310f, 14f, 620f, 40f), "Loaded Save: " + lobbySave, bannerStyle);
             if (lobbyMissing.Length > 0)
-                GUI.Label(new Rect(width / 2f - 310f, 50f, 620f, 30f), "Not on Muck Ascendant 4.1.1: " + lobbyMissing, messageStyle);
+                GUI.Label(new Rect(width / 2f - 310f, 50f, 620f, 30f), "Not on Muck Ascendant " + AscendantPlugin.Version + ": " + lobbyMissing, messageStyle);
         }
 
         private void DrawScreen()
@@ -245,7 +245,7 @@ namespace MuckAscendant.UI
             float listTop = top + 72f;
             // Used as the list's height, not a position: the panel minus 72 for the header and 80
             // for the footer. For a 680 panel that is 528.
-            float listBottom = panelHeight - 72f - 80f;
+            float listHeight = panelHeight - 72f - 80f;
 
             if (slots.Count == 0)
             {
@@ -258,7 +258,7 @@ namespace MuckAscendant.UI
                 // 20 pixels narrower than the scroll area, leaving room for the vertical
                 // scrollbar.
                 Rect view = new Rect(0f, 0f, panelWidth - 60f, slots.Count * rowHeight);
-                scroll = GUI.BeginScrollView(new Rect(left + 20f, listTop, panelWidth - 40f, listBottom), scroll, view);
+                scroll = GUI.BeginScrollView(new Rect(left + 20f, listTop, panelWidth - 40f, listHeight), scroll, view);
                 for (int i = 0; i < slots.Count; i++)
                     if (DrawSlot(slots[i], new Rect(0f, i * rowHeight, view.width, rowHeight - 8f)))
                         break;

@@ -210,7 +210,7 @@ public static class AstralOre
     /// <summary>Prefer the obamium ore prefab; fall back to any rock a pickaxe breaks.</summary>
     static HitableRock FindTemplate()
     {
-        HitableRock diamond = null;
+        HitableRock fallback = null;
         foreach (var rock in Resources.FindObjectsOfTypeAll<HitableRock>())
         {
             // Only prefab assets, which have no loaded scene, are used; live rocks in the world
@@ -218,11 +218,11 @@ public static class AstralOre
             if (rock == null || rock.gameObject.scene.IsValid() || rock.GetComponent<MeshFilter>() == null) continue;
             if (rock.dropItem != null && string.Equals(rock.dropItem.name, "Obamium Ore", System.StringComparison.Ordinal)) return rock;
             // The fallback is the last pickaxe-breakable rock found.
-            if (rock.compatibleItem == InventoryItem.ItemType.Pickaxe) diamond = rock;
+            if (rock.compatibleItem == InventoryItem.ItemType.Pickaxe) fallback = rock;
         }
         // With no template, Build returns and creates no node.
-        if (diamond == null) Log.Error("No ore prefab found, Astral Crystals cannot be created.");
-        return diamond;
+        if (fallback == null) Log.Error("No ore prefab found, Astral Crystals cannot be created.");
+        return fallback;
     }
 
     /// <summary>
